@@ -1,0 +1,25 @@
+using System.Diagnostics.CodeAnalysis;
+
+using Newtonsoft.Json;
+
+
+
+namespace Welnodor.WebPortalClient.Api.WebPortal.Messages
+
+{
+
+	[SuppressMessage("ReSharper", "UnusedAutoPropertyAccessor.Global")]
+
+	[SuppressMessage("ReSharper", "InconsistentNaming")]
+
+	internal sealed class RedirectInfoMessage
+
+	{
+
+		[JsonProperty("redirect")]
+
+		public string? RedirectURL { get; internal set; }
+
+	}
+
+}

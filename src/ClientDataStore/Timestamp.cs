@@ -1,0 +1,26 @@
+using System;
+
+namespace Welnodor.WebPortalClient.ClientDataStore
+{
+    internal static class Timestamp
+    {
+        /// <summary>
+        /// Stores milliseconds since the Unix epoch, and null is written as 0. Example:
+        /// 1970-01-01T00:00:01Z becomes 1000.
+        /// </summary>
+        public static long ToDB(DateTimeOffset? value)
+        {
+            return value != null
+                ? value.GetValueOrDefault().ToUnixTimeMilliseconds()
+                : 0;
+        }
+
+        public static DateTimeOffset? FromDB(long value)
+        {
+            var timestamp = value <= 0
+                ? default(DateTimeOffset)
+                : DateTimeOffset.FromUnixTimeMilliseconds(value);
+            return timestamp;
+        }
+    }
+}
