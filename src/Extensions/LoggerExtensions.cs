@@ -1,4 +1,3 @@
-using Welnodor.WebPortalClient.Logging;
 
 namespace Welnodor.WebPortalClient.Extensions;
 

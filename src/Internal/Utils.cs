@@ -13,7 +13,7 @@ namespace Welnodor.WebPortalClient.Internal
         /// Returns an empty string for null or empty input. Otherwise the result is 40 lowercase
         /// hex characters, hashed from the UTF-8 bytes.
         /// </summary>
-        public static String SHA1Hex(String content)
+        public static String SHA1Hex(this String content)
         {
             if (String.IsNullOrEmpty(content))
             {

@@ -1,12 +1,10 @@
 using Welnodor.WebPortalClient.Models;
-using Welnodor.WebPortalClient.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Welnodor.WebPortalClient.Models
 {
-    using Welnodor.WebPortalClient.Validation;
     using System;
     using System.Collections.Generic;
     using System.Linq;
