@@ -31,7 +31,10 @@ sealed class WebPortalApiClient
     /// <summary>
     /// Constructor
     /// </summary>
-    public WebPortalApiClient(ILogger logger, WebPortalApiClientConfig config, IWebPortalRequestContextProvider contextProvider, Guid clientTrackingId)
+    /// <remarks>
+    /// The client tracking id reaches the portal as the X-Client-ID default header.
+    /// </remarks>
+    public WebPortalApiClient(ILogger logger, WebPortalApiClientConfig config, IWebPortalRequestContextProvider contextProvider, Guid clientTrackingId, Dictionary<string, string> defaultRequestHeaders, IResponseSignaturValidator responseSignaturValidator)
     {
         Verify.EnsureArgumentNotNull(contextProvider, nameof(contextProvider));
         Verify.EnsureArgumentNotNull(config, nameof(config));
@@ -49,7 +52,7 @@ sealed class WebPortalApiClient
             HttpStatusCode.ServiceUnavailable,
             HttpStatusCode.TooManyRequests,
         };
-        _requestHandler = new HttpRequestHandler(_logger, _config.RequestTimeout, _config.MaxRetries, clientTrackingId, defaultRetryStatusCodes);
+        _requestHandler = new HttpRequestHandler(_logger, _config.RequestTimeout, _config.MaxRetries, defaultRequestHeaders, defaultRetryStatusCodes, responseSignaturValidator);
     }
 
     public Task<Reply<RefreshTokenResponse>> RefreshToken(RefreshTokenRequest request, WebPortalRequestContext context, TimeSpan? requestTimeout = null)
@@ -59,7 +62,7 @@ sealed class WebPortalApiClient
 
     public Task<Reply<RefreshTokenResponse>> RefreshToken(RefreshTokenRequest request, WebPortalRequestContext context, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
     {
-        return _requestHandler.SendAsync<RefreshTokenRequest, RefreshTokenResponse>("RefreshToken", HttpMethod.Post, context.Links.RefreshToken, request, cancellationToken, requestTimeout);
+        return _requestHandler.SendAsync<RefreshTokenRequest, RefreshTokenResponse>(HttpMethod.Post, context.Links.RefreshToken, request, cancellationToken, requestTimeout);
     }
 
     public Task<Reply<LogoutResponse>> LogoutAsync(LogoutRequest request, WebPortalRequestContext context, TimeSpan? requestTimeout = null)
@@ -70,7 +73,7 @@ sealed class WebPortalApiClient
     public Task<Reply<LogoutResponse>> LogoutAsync(LogoutRequest request, WebPortalRequestContext context, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
     {
         // The token is sent as a bearer header; an empty token sends none.
-        return _requestHandler.SendAsync<LogoutRequest, LogoutResponse>("Logout", HttpMethod.Post, context.Links.Logout, request, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
+        return _requestHandler.SendAsync<LogoutRequest, LogoutResponse>(HttpMethod.Post, context.Links.Logout, request, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
     }
 
     public Task<Reply<UserDetailsResponse>> GetCurrentUserAsync(WebPortalRequestContext context, TimeSpan? requestTimeout = null)
@@ -80,7 +83,7 @@ sealed class WebPortalApiClient
 
     public Task<Reply<UserDetailsResponse>> GetCurrentUserAsync(WebPortalRequestContext context, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
     {
-        return _requestHandler.SendAsync<object, UserDetailsResponse>("GetUserDetails", HttpMethod.Get, context.Links.UserDetails, null, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
+        return _requestHandler.SendAsync<object, UserDetailsResponse>(HttpMethod.Get, context.Links.UserDetails, null, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
     }
 
     public Task<Reply<AppInfoResponse>> UpdateAppInfo(AppInfoRequest request, TimeSpan? requestTimeout = null)
@@ -101,7 +104,7 @@ sealed class WebPortalApiClient
         if (context.Links.AppInfo == null)
             return Task.FromResult(new Reply<AppInfoResponse>("AppInfo", Guid.NewGuid()) { StatusCode = HttpStatusCode.OK, Content = null });
 
-        return _requestHandler.SendAsync<AppInfoRequest, AppInfoResponse>("AppInfo", HttpMethod.Post, context.Links.AppInfo, request, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
+        return _requestHandler.SendAsync<AppInfoRequest, AppInfoResponse>(HttpMethod.Post, context.Links.AppInfo, request, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
     }
 
     public Task<Reply<CreateCloudOperationResponse>> CreateCloudOperationAsync(CreateCloudOperationRequest request, WebPortalRequestContext context, string userCaseId, string requestReason, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
@@ -131,8 +134,7 @@ sealed class WebPortalApiClient
             customHeaders.Add("WelnodorRpcHost-RequestReason", requestReason);
         }
 
-        return _requestHandler.SendAsync<CreateCloudOperationRequest, CreateCloudOperationResponse>("CreateCloudOperation",
-            HttpMethod.Post,
+        return _requestHandler.SendAsync<CreateCloudOperationRequest, CreateCloudOperationResponse>(HttpMethod.Post,
             context.Links.CloudOperations,
             request,
             cancellationToken,
@@ -147,7 +149,7 @@ sealed class WebPortalApiClient
     /// Throws for an empty application or applicationVersion; optional branch and vendor parameters
     /// are only added when non-empty.
     /// </summary>
-    public Task<Reply<CloudOperationStatusResponse>> GetCloudOperationStatusAsync(string application, string applicationVersion, int applicationCID, string applicationBranch, string vendorProductName, WebPortalRequestContext context, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
+    public Task<Reply<CloudOperationStatusResponse>> GetCloudOperationStatusAsync(string application, string applicationVersion, int applicationCID, string applicationBranch, string vendorProductName, string vendorProductVersion, string productMode, string license, WebPortalRequestContext context, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
     {
         if (string.IsNullOrEmpty(application))
             throw new ArgumentNullException(nameof(application));
@@ -177,10 +179,91 @@ sealed class WebPortalApiClient
             queryParameters.Add($"vendorProductName={Uri.EscapeDataString(vendorProductName)}");
         }
 
+        if (!string.IsNullOrEmpty(vendorProductVersion))
+        {
+            queryParameters.Add($"vendorProductVersion={Uri.EscapeDataString(vendorProductVersion)}");
+        }
+
+        if (!string.IsNullOrEmpty(productMode))
+        {
+            queryParameters.Add($"productMode={Uri.EscapeDataString(productMode)}");
+        }
+
+        if (!string.IsNullOrEmpty(license))
+        {
+            queryParameters.Add($"license={Uri.EscapeDataString(license)}");
+        }
+
         // Built by plain concatenation, so the stored link must not already carry a query string.
         var uri = new Uri(context.Links.CloudOperationStatus + "?" + string.Join("&", queryParameters));
 
-        return _requestHandler.SendAsync<object, CloudOperationStatusResponse>("CloudOperationStatus", HttpMethod.Get, uri, null, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
+        return _requestHandler.SendAsync<object, CloudOperationStatusResponse>(HttpMethod.Get, uri, null, cancellationToken, requestTimeout, jwtAccessToken: context?.AccessToken);
+    }
+    /// <summary>
+    /// Asks the discovery endpoint for the API links; the reply headers carry their signature.
+    /// </summary>
+    public Task<Reply<Dictionary<string, string>>> GetApiLinksAsync(ApiLinksRequest request, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
+    {
+        var queryParameters = new List<string>
+        {
+            $"clientId={Uri.EscapeDataString(request.ClientId)}",
+            $"clientVersion={Uri.EscapeDataString(request.ClientVersion)}",
+            $"clientApiVersion={Uri.EscapeDataString(request.ClientApiVersion.ToString())}",
+            $"applicationName={Uri.EscapeDataString(request.ApplicationName)}",
+            $"applicationVersion={Uri.EscapeDataString(request.ApplicationVersion.ToString())}",
+            $"vendorProductName={Uri.EscapeDataString(request.VendorProductName)}",
+            $"applicationCID={request.ApplicationCID.ToString(CultureInfo.InvariantCulture)}",
+            $"engineBuild={request.EngineBuild.ToString(CultureInfo.InvariantCulture)}"
+        };
+        if (!string.IsNullOrEmpty(request.ApplicationBranch))
+        {
+            queryParameters.Add($"applicationBranch={Uri.EscapeDataString(request.ApplicationBranch)}");
+        }
+
+        var uri = new Uri(_config.ApiDiscoveryEndpoint + "?" + string.Join("&", queryParameters));
+        return _requestHandler.SendAsync<object, Dictionary<string, string>>(HttpMethod.Get, uri, null, cancellationToken, requestTimeout);
+    }
+
+    /// <summary>
+    /// Creates a session from the access token and session id that another application handed
+    /// over. No bearer token is sent.
+    /// </summary>
+    public Task<Reply<SingleSignOnResponse>> SingleSignOnAsync(SingleSignOnRequest request, WebPortalRequestContext context, TimeSpan? requestTimeout = null)
+    {
+        if (context?.Links?.SingleSignOn == null)
+        {
+            _logger.Warn("Single sign-on is not possible because the endpoint is not defined");
+            throw new EndpointNotDefinedException("Single sign-on endpoint is not defined");
+        }
+
+        return _requestHandler.SendAsync<SingleSignOnRequest, SingleSignOnResponse>(HttpMethod.Post, context.Links.SingleSignOn, request, CancellationToken.None, requestTimeout);
+    }
+
+    public Task<Reply<TotalCreditsResponse>> GetTotalCreditsAsync(TotalCreditsRequest request, WebPortalRequestContext context, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
+    {
+        if (context?.Links?.TotalCredits == null)
+        {
+            _logger.Warn("Get total credits is not possible because the endpoint is not defined");
+            throw new EndpointNotDefinedException("Get total credits endpoint is not defined");
+        }
+
+        return _requestHandler.SendAsync<TotalCreditsRequest, TotalCreditsResponse>(HttpMethod.Post, context.Links.TotalCredits, request, cancellationToken, requestTimeout, jwtAccessToken: context.AccessToken);
+    }
+
+    /// <summary>
+    /// Reads and so consumes the secret stored under the uuid, with the active context.
+    /// </summary>
+    public Task<Reply<OneTimeSecretResponse<TSecretObject>>> ConsumeOneTimeSecretAsync<TSecretObject>(string uuid, CancellationToken cancellationToken, TimeSpan? requestTimeout = null)
+    {
+        var context = ContextProvider.GetActiveContext();
+        if (context.Links.Secrets == null)
+        {
+            _logger.Warn("Consume one-time secret is not possible because the endpoint is not defined");
+            throw new EndpointNotDefinedException("Secrets endpoint is not defined");
+        }
+
+        var uri = new Uri(context.Links.Secrets.ToString().TrimEnd('/') + "/" + Uri.EscapeDataString(uuid));
+        return _requestHandler.SendAsync<object, OneTimeSecretResponse<TSecretObject>>(HttpMethod.Get, uri, null, cancellationToken, requestTimeout, jwtAccessToken: context.AccessToken);
     }
 }
 
@@ -190,4 +273,19 @@ public class WebPortalApiClientConfig : ApiClientBaseConfig
     /// Request timeout when trying to authenticate
     /// </summary>
     public TimeSpan InitialOAuthRequestTimeout { get; set; }
+
+    /// <summary>
+    /// The endpoint that answers the signed API links. Discovery replaces it when the server names
+    /// another one.
+    /// </summary>
+    public Uri ApiDiscoveryEndpoint { get; set; }
+
+    public override void Validate()
+    {
+        base.Validate();
+        if (ApiDiscoveryEndpoint == null)
+        {
+            throw new WebPortalClientConfigurationException($"{nameof(ApiDiscoveryEndpoint)} cannot be null.", null);
+        }
+    }
 }

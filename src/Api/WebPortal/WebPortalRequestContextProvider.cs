@@ -22,9 +22,10 @@ class WebPortalRequestContextProvider : IWebPortalRequestContextProvider
     }
 
     /// <summary>
-    /// Uses the current API version and an empty token when no account with a session is active.
+    /// Uses the current API version and an empty token when no account with a session is active,
+    /// or when no access token is wanted.
     /// </summary>
-    public WebPortalRequestContext GetActiveContext()
+    public WebPortalRequestContext GetActiveContext(bool withAccessToken = true)
     {
         var accessToken = "";
         var apiVersion = WebPortalClient.ApiVersion;
@@ -32,8 +33,8 @@ class WebPortalRequestContextProvider : IWebPortalRequestContextProvider
         // throws.
         var links = _apiResourcesRepository.Get(apiVersion)?.Links;
 
-        var activeAccount = _accountRepository.GetActiveAccount(syncLatest: true);
-        if (activeAccount?.HasSession == true)
+        var activeAccount = _accountRepository.GetActiveAccount();
+        if (withAccessToken && activeAccount?.HasSession == true)
         {
             accessToken = activeAccount.Session.AccessToken;
         }
@@ -45,7 +46,7 @@ class WebPortalRequestContextProvider : IWebPortalRequestContextProvider
     /// An unknown session yields empty links, an empty token and the default version instead of
     /// throwing.
     /// </summary>
-    public WebPortalRequestContext GetContext(long sessionId)
+    public WebPortalRequestContext GetContext(long sessionId, bool withAccessToken = true)
     {
         var links = ApiLinks.Empty;
         var accessToken = "";
@@ -54,7 +55,7 @@ class WebPortalRequestContextProvider : IWebPortalRequestContextProvider
         var session = _sessionRepository.Get(sessionId);
         if (session != null)
         {
-            accessToken = session.AccessToken;
+            accessToken = withAccessToken ? session.AccessToken : "";
             apiVersion = session.ApiVersion;
 
             var resources = _apiResourcesRepository.Get(apiVersion);
