@@ -33,18 +33,23 @@ namespace Welnodor.WebPortalClient.Internal
             _legacyWaitHandleTimeout = legacyWaitHandleTimeout >= 1 ? (int)TimeSpan.FromSeconds(legacyWaitHandleTimeout).TotalMilliseconds : Timeout.Infinite;
             // Starts signalled so the first waiter passes at once. Auto-reset means each Set
             // admits exactly one waiter. If an event with this name already exists, it is opened.
-            _legacyEventWaitHandle = new EventWaitHandle(initialState: true, EventResetMode.AutoReset, LegacyEventWaitHandleName);
+            // Named events exist only on Windows; elsewhere the mutex alone serializes access.
+            _legacyEventWaitHandle = OperatingSystem.IsWindows() ? new EventWaitHandle(initialState: true, EventResetMode.AutoReset, LegacyEventWaitHandleName) : null;
             try
             {
                 // Opens the existing mutex if there is one. Otherwise it creates the mutex and
                 // grants Everyone full control, so processes under other accounts can open it.
                 if (!Mutex.TryOpenExisting(MutexName, out _mutex) || _mutex is null)
                 {
-                    var mutexSecurity = new MutexSecurity();
-                    var mutexAccessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
-                    mutexSecurity.AddAccessRule(mutexAccessRule);
                     _mutex = new Mutex(initiallyOwned: false, MutexName, out _);
-                    _mutex.SetAccessControl(mutexSecurity);
+                    // Access-control lists exist only on Windows.
+                    if (OperatingSystem.IsWindows())
+                    {
+                        var mutexSecurity = new MutexSecurity();
+                        var mutexAccessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+                        mutexSecurity.AddAccessRule(mutexAccessRule);
+                        _mutex.SetAccessControl(mutexSecurity);
+                    }
                 }
             }
             catch (Exception exception)
@@ -124,7 +129,7 @@ namespace Welnodor.WebPortalClient.Internal
                 _isDisposed = false;
                 try
                 {
-                    _legacyEventWaitHandle.Dispose();
+                    _legacyEventWaitHandle?.Dispose();
                 }
                 catch (Exception)
                 {
@@ -208,7 +213,7 @@ namespace Welnodor.WebPortalClient.Internal
                 // Set the legacy event wait handle if it was acquired before (doesn't matter which app instance set it)
                 try
                 {
-                    _legacyEventWaitHandle.Set();
+                    _legacyEventWaitHandle?.Set();
                 }
                 catch (Exception)
                 {
@@ -236,7 +241,7 @@ namespace Welnodor.WebPortalClient.Internal
         {
             try
             {
-                if (_legacyEventWaitHandle.WaitOne(_legacyWaitHandleTimeout, token))
+                if (_legacyEventWaitHandle == null || _legacyEventWaitHandle.WaitOne(_legacyWaitHandleTimeout, token))
                 {
                     _acquiredLegacyWaitHandle = true;
                     return true;
