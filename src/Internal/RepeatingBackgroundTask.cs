@@ -73,7 +73,7 @@ namespace Welnodor.WebPortalClient.Internal
         /// <summary>
         /// The task to be executed.
         /// </summary>
-        protected abstract Task DoWorkAsync(CancellationToken cancellationToken);
+        protected abstract Task DoWorkAsync(TimeSpan interval, CancellationToken cancellationToken);
 
         /// <summary>
         /// Starts the task.
@@ -212,7 +212,7 @@ namespace Welnodor.WebPortalClient.Internal
                     {
                         while (true)
                         {
-                            await DoWorkAsync(cancellationToken);
+                            await DoWorkAsync(interval, cancellationToken);
 
                             if (cancellationToken.IsCancellationRequested || !await timer.WaitForNextTickAsync(cancellationToken))
                             {

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using DentalConfig;
-using DentalConfig.Utils.Threading.Tasks;
+using Welnodor.WebPortalClient.Internal;
 using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.ClientDataStore.Repositories;
 using Welnodor.WebPortalClient.Extensions;
@@ -238,7 +238,7 @@ namespace Welnodor.WebPortalClient.Services
                     _logger.Warn($"EvaluateLicenseKeyAsync ShouldRefresh token detected (AccountId={account.Id}, UserId={userIdHashForLogging}, SessionUUID={account.SessionUuid}, LicenseKey={licenseKeyForLogging}, ValidationResult={(int)licenseToken.ValidationResult}, ClockSkew={clockSkewForLogging}).");
                     ErrorReporting.AddSessionEvent($"WebPortalClient.LicenseEvaluation.EvaluateLicenseKeyAsync.RefreshLicenseTokenCommand(AccountId={account.Id}, UserId={userIdHashForLogging}, SessionUUID={account.SessionUuid}, LicenseKey={licenseKeyForLogging}, ValidationResult={(int)licenseToken.ValidationResult}, ClockSkew={clockSkewForLogging})");
                     
-                    var refreshLicenseTokenCommand = new RefreshLicenseTokenCommand(account.Id, licenseKey.Key, expirationGracePeriod, true);
+                    var refreshLicenseTokenCommand = new RefreshLicenseTokenCommand(account.Id, licenseKey.Key, expirationGracePeriod, true, null);
                     var refreshLicenseTokenResult = await _commandDispatcher.SendAsync<RefreshLicenseTokenCommand, RefreshLicenseTokenResult>(refreshLicenseTokenCommand, cancellationToken);
                     if (refreshLicenseTokenResult.IsSuccess())
                     {

@@ -56,7 +56,7 @@ namespace Welnodor.WebPortalClient.Services
         /// Runs on each timer tick; errors are logged and reported so that one failed run does not
         /// stop later ticks.
         /// </summary>
-        protected override async Task DoWorkAsync(CancellationToken cancellationToken)
+        protected override async Task DoWorkAsync(TimeSpan interval, CancellationToken cancellationToken)
         {
             try
             {

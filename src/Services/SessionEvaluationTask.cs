@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DentalConfig;
-using DentalConfig.Utils.Threading.Tasks;
+using Welnodor.WebPortalClient.Internal;
 using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.ClientDataStore.Repositories;
 using Welnodor.WebPortalClient.Extensions;

@@ -1,4 +1,4 @@
-using DentalConfig.Utils.Threading.Tasks;
+using Welnodor.WebPortalClient.Internal;
 using Welnodor.WebPortalClient.Exceptions;
 using Welnodor.WebPortalClient.Time;
 using System;
