@@ -142,7 +142,7 @@ namespace Welnodor.WebPortalClient
         /// </summary>
         private Account? GetAccount(long userAccountId)
         {
-            return _accountRepository.Get(userAccountId, cloned: true);
+            return _accountRepository.Get(userAccountId, eagerLoading: true);
         }
 
         int IEventVisitor<EventEntity, int>.Visit(ActiveAccountChangedEvent e, EventEntity state)
@@ -186,7 +186,7 @@ namespace Welnodor.WebPortalClient
             // Support mixed startup scenarios by inferring correct logout trigger.
             //
 
-            var trigger = e.Trigger == LogoutTrigger.None
+            var trigger = e.Trigger == LogoutTrigger.UserLogout
                 ? LogoutTrigger.UserLogoutFromExternalApp
                 : e.Trigger;
 

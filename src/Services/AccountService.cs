@@ -240,7 +240,7 @@ namespace Welnodor.WebPortalClient.Services
                 account.LastLogin = DateTimeOffset.UtcNow;
                 account.IsActive = true;
                 // The calls below refer to the account by Id, so the account is written first.
-                _accountRepository.AddOrUpdate(account, updateSession: true);
+                _accountRepository.AddOrUpdate(account, writeRelationships: true);
 
                 _accountRepository.SetActiveAccount(account.Id);
                 // There is an active account again, so the remembered logged-out active account is

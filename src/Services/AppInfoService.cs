@@ -190,8 +190,7 @@ namespace Welnodor.WebPortalClient.Services
                         "Failed to update app info.",
                         new FailedRequestException(errorMessage),
                         reply.ErrorReportingAdditionalMessage,
-                        account.UserId,
-                        isSessionTimedOut: false, isAccountBlocked: false));
+                        account.UserId));
                     return false;
                 }
 
@@ -209,8 +208,7 @@ namespace Welnodor.WebPortalClient.Services
                     "Failed to update app info. " + DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(exception),
                     exception,
                     "WebPortalClient.AppInfoService.UpdateAppInfoAsync",
-                    account.UserId,
-                    isSessionTimedOut: false, isAccountBlocked: false));
+                    account.UserId));
                 return false;
             }
             return true;

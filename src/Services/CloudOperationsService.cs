@@ -374,7 +374,7 @@ internal sealed class CloudOperationsService
                 EventHandler<ClientErrorEventArgs>? handler;
                 if (result.QuotaExceeded)
                 {
-                    _logger.Warn($"Create cloud operation request failed with QuotaExceeded (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, QuotaExceeded={result.QuotaExceeded}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeErrorMessage: true)}");
+                    _logger.Warn($"Create cloud operation request failed with QuotaExceeded (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, QuotaExceeded={result.QuotaExceeded}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeException: true)}");
                     WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorCloudOperationsService_CreateOperation_RequestQuotaExceeded");
                     ErrorReporting.AddSessionEventForDentalCADRPC($"WebPortalClient.CloudOperationsService.CreateOperationFailedWithQuotaExceeded(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, QuotaExceeded={result.QuotaExceeded}, RequestId={reply.RequestId})", false, requestReason: requestReason);
                     handler = ClientError;
@@ -382,7 +382,7 @@ internal sealed class CloudOperationsService
                 }
                 else if (result.RateLimited)
                 {
-                    _logger.Warn($"Create cloud operation request failed with RateLimited (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, RateLimited={result.RateLimited}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeErrorMessage: true)}");
+                    _logger.Warn($"Create cloud operation request failed with RateLimited (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, RateLimited={result.RateLimited}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeException: true)}");
                     WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorCloudOperationsService_CreateOperation_RequestRateLimited");
                     ErrorReporting.AddSessionEventForDentalCADRPC($"WebPortalClient.CloudOperationsService.CreateOperationFailedWithRateLimited(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, RateLimited={result.RateLimited}, RequestId={reply.RequestId})", false, requestReason: requestReason);
                     handler = ClientError;
@@ -390,7 +390,7 @@ internal sealed class CloudOperationsService
                 }
                 else
                 {
-                    _logger.Warn($"Create cloud operation request failed (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, QuotaExceeded={result.QuotaExceeded}, RateLimited={result.RateLimited}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeErrorMessage: true)}");
+                    _logger.Warn($"Create cloud operation request failed (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, QuotaExceeded={result.QuotaExceeded}, RateLimited={result.RateLimited}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeException: true)}");
                     WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorCloudOperationsService_CreateOperation_Request");
                     ErrorReporting.AddSessionEventForDentalCADRPC($"WebPortalClient.CloudOperationsService.CreateOperationAsyncFailed(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, OperationId={operationId}, UnitCount={unitCount}, License={license}, QuotaExceeded={result.QuotaExceeded}, RateLimited={result.RateLimited}, RequestId={reply.RequestId})", false, requestReason: requestReason);
                     handler = ClientError;
@@ -533,7 +533,7 @@ internal sealed class CloudOperationsService
                 }
 
                 result.Exception = new FailedRequestException(
-                    reply.GetFormattedErrorMessage(includeErrorMessage: true),
+                    reply.GetFormattedErrorMessage(includeException: true),
                     reply.Exception);
                 result.ErrorReportingAdditionalMessage = reply.ErrorReportingAdditionalMessage;
                 result.StatusCode = reply.StatusCode;
@@ -547,7 +547,7 @@ internal sealed class CloudOperationsService
                     return result;
                 }
 
-                _logger.Warn($"Get cloud operation status request failed (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, License={license}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeErrorMessage: true)}");
+                _logger.Warn($"Get cloud operation status request failed (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, License={license}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeException: true)}");
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorCloudOperationsService_GetOperationStatus_Request");
                 ErrorReporting.AddSessionEvent($"WebPortalClient.CloudOperationsService.GetStatusAsync Failed(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, License={license}, RequestId={reply.RequestId})");
                 EventHandler<ClientErrorEventArgs>? handler = ClientError;
@@ -676,7 +676,7 @@ internal sealed class CloudOperationsService
                 }
 
                 result.Exception = new FailedRequestException(
-                    reply.GetFormattedErrorMessage(includeErrorMessage: true),
+                    reply.GetFormattedErrorMessage(includeException: true),
                     reply.Exception);
                 result.ErrorReportingAdditionalMessage = reply.ErrorReportingAdditionalMessage;
 
@@ -689,7 +689,7 @@ internal sealed class CloudOperationsService
                 if (!_executeGetTotalCreditsInternalAsync_ErrorHandlingDoneOnce)
                 {
                     _executeGetTotalCreditsInternalAsync_ErrorHandlingDoneOnce = true;
-                    _logger.Warn($"GetTotalCredits request failed (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeErrorMessage: true)}");
+                    _logger.Warn($"GetTotalCredits request failed (AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, RequestId={reply.RequestId}). {reply.GetFormattedErrorMessage(includeException: true)}");
                     WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorCloudOperationsService_GetTotalCredits_Request");
                     ErrorReporting.AddSessionEvent($"WebPortalClient.CloudOperationsService.GetTotalCreditsAsync Failed(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, RequestId={reply.RequestId})");
                     EventHandler<ClientErrorEventArgs>? handler = ClientError;
@@ -784,9 +784,8 @@ internal sealed class CloudOperationsService
         RefreshSessionResult refreshSessionResult = await _sessionService.RefreshSessionAsync(
             account.Session.Id,
             cancellationToken: cancellationToken,
-            desiredValidTimeOfAccessToken: desiredValidTimeOfAccessToken,
-            forceRefresh: forceRefresh,
-            waitFiveSecondsOnFail: true).ConfigureAwait(continueOnCapturedContext: false);
+            desiredValidTimeOfAuthenticatonToken: desiredValidTimeOfAccessToken,
+            forceRefresh: forceRefresh).ConfigureAwait(continueOnCapturedContext: false);
         if (refreshSessionResult.IsSuccess())
         {
             return _apiClient.ContextProvider.GetContext(refreshSessionResult.Session!.Id);

@@ -354,17 +354,17 @@ namespace Welnodor.WebPortalClient.Services
                 result.UserLoginRequired = e.UserLoginRequired;
                 result.ErrorReportingAdditionalMessage = e.ErrorReportingAdditionalMessage;
                 // A login-required failure is an expected outcome, so ClientError is raised only
-                // for other failures, and even then without showing an error.
+                // for other failures, and even then as a non-critical error.
                 if (!result.UserLoginRequired)
                 {
                     // The empty last argument is passed as is to the event arguments.
-                    ClientError?.Invoke(this, new ClientErrorEventArgs(showError: false, "Failed to retrieve software license.", e, e.ErrorReportingAdditionalMessage, string.Empty));
+                    ClientError?.Invoke(this, new ClientErrorEventArgs(isCritical: false, "Failed to retrieve software license.", e, e.ErrorReportingAdditionalMessage, string.Empty));
                 }
             }
             catch (Exception e)
             {
                 ErrorReporting.AddSessionEvent($"WebPortalClient.LicenseService.RequestSoftwareLicenseAsync FailedWithException");
-                ClientError?.Invoke(this, new ClientErrorEventArgs(showError: false, "Failed to retrieve software license.", e, "WebPortalClient.LicenseService.RequestSoftwareLicenseAsync", string.Empty));
+                ClientError?.Invoke(this, new ClientErrorEventArgs(isCritical: false, "Failed to retrieve software license.", e, "WebPortalClient.LicenseService.RequestSoftwareLicenseAsync", string.Empty));
                 result.Exception = e;
             }
             finally
@@ -969,7 +969,7 @@ namespace Welnodor.WebPortalClient.Services
                 _logger.Error($"Failed to schedule license evaluation. {e}");
                 // Scheduling failures are counted in statistics as well as shown to the user.
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorLicenseService_ScheduleLicenseEvaluation_Exception");
-                ClientError?.Invoke(this, new ClientErrorEventArgs(showError: true, "Failed to schedule license evaluation.", e, "WebPortalClient.LicenseService.ScheduleLicenseEvaluation", string.Empty));
+                ClientError?.Invoke(this, new ClientErrorEventArgs(isCritical: true, "Failed to schedule license evaluation.", e, "WebPortalClient.LicenseService.ScheduleLicenseEvaluation", string.Empty));
                 return false;
             }
         }
@@ -1651,9 +1651,8 @@ namespace Welnodor.WebPortalClient.Services
                 throw new InvalidOperationException($"The access token for the account is expired and can't be refreshed (AccountId={account.Id}, UserId={account.UserIdHash})");
             }
 
-            // Cancelling this refresh does not terminate the session, and a successful refresh
-            // raises the session refreshed event.
-            var refreshSessionResult = await _sessionService.RefreshSessionAsync(account.Session.Id, cancellationToken, requestTimeout, desiredValidTimeOfAccessToken, terminateSessionOnCancellation: false, raiseSessionRefreshedEvent: true);
+            // Cancelling this refresh does not terminate the session.
+            var refreshSessionResult = await _sessionService.RefreshSessionAsync(account.Session.Id, cancellationToken, requestTimeout, desiredValidTimeOfAccessToken);
             if (refreshSessionResult.IsSuccess())
             {
                 // The request context carries only the refreshed access token.

@@ -83,7 +83,7 @@ namespace Welnodor.WebPortalClient.Services
                     ErrorReporting.AddSessionEvent($"WebPortalClient.OneTimeSecretStoreService.ConsumeOneTimeSecretAsync FailedRequest(UUID={uuid}, RequestId={response.RequestId})");
                     // Caught below and turned into a ClientError event; the message includes the
                     // response content.
-                    throw new FailedRequestException(response.GetFormattedErrorMessage(includeResponseContent: true), response.Exception);
+                    throw new FailedRequestException(response.GetFormattedErrorMessage(includeException: true), response.Exception);
                 }
             }
             catch (OperationCanceledException ex)

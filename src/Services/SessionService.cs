@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DentalConfig;
 using Welnodor.WebPortalClient.ClientDataStore;
-using Welnodor.WebPortalClient.ClientDataStore.Qualifiers;
 using Welnodor.WebPortalClient.ClientDataStore.Repositories;
 using Welnodor.WebPortalClient.Exceptions;
 using Welnodor.WebPortalClient.Extensions;
@@ -355,7 +354,7 @@ namespace Welnodor.WebPortalClient.Services
                 }
 
                 ErrorReporting.AddSessionEvent($"WebPortalClient.SessionService.TerminateSessionAsync(AccountId={accountId}, UserId={userIdHash}, SessionId={sessionId}, SessionUUID={sessionUuid}, TerminationMessage={message})");
-                await _accountService.LogoutAccountAsync(account.Id, LogoutTrigger.SessionTerminated, terminateSession: false, terminationMessage: terminationMessage);
+                await _accountService.LogoutAccountAsync(account.Id, LogoutTrigger.SessionTerminated, sendLogoutRequest: false, serverMessage: terminationMessage);
             }
             catch (Exception ex)
             {

@@ -276,7 +276,7 @@ namespace Welnodor.WebPortalClient.Services
                 {
                     DentalConfig.ErrorReporting.AddSessionEvent($"WebPortalClient.SingleSignOnService.CreateSingleSignOnSessionAsync Success(SessionId={sessionId}, RequestId={createSsoSessionReply.RequestId}, Region={region})");
                     var content = createSsoSessionReply.Content!;
-                    return new Session(_config.SessionKeyProvider, content.Username, content.IdentityProvider, WebPortalClient.ApiVersion, content.SessionUuid, content.AccessToken, content.RefreshToken, content.SessionToken, "sso", isSingleSignOnSession:true)
+                    return new Session(_config.SessionKeyProvider, content.Username, content.IdentityProvider, WebPortalClient.ApiVersion, content.SessionUuid, content.AccessToken, content.RefreshToken, content.SessionToken, "sso")
                     {
                         Region = region
                     };

@@ -257,7 +257,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                 }
 
                 // Get the account from the database cache. This shouldn't be an expensive operation
-                var account = _accountRepository.Get(accountId, evaluateIfCachedAccountShouldBeRefreshed: true);
+                var account = _accountRepository.Get(accountId, eagerLoading: true);
 
                 if (account == null)
                 {
@@ -580,7 +580,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                 }
 
                 // Get the account from the database cache. This shouldn't be an expensive operation.
-                var account = _accountRepository.Get(accountId, evaluateIfCachedAccountShouldBeRefreshed: true);
+                var account = _accountRepository.Get(accountId, eagerLoading: true);
 
                 if (account == null)
                 {
@@ -917,7 +917,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                 }
 
                 // Get the account from the database cache. This shouldn't be an expensive operation.
-                var account = _accountRepository.Get(accountId, evaluateIfCachedAccountShouldBeRefreshed: true);
+                var account = _accountRepository.Get(accountId, eagerLoading: true);
 
                 if (account == null)
                 {
@@ -1202,7 +1202,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                 }
 
                 // Get the account from the database cache. This shouldn't be an expensive operation.
-                var account = _accountRepository.Get(accountId, evaluateIfCachedAccountShouldBeRefreshed: true);
+                var account = _accountRepository.Get(accountId, eagerLoading: true);
 
                 if (account == null)
                 {
@@ -1504,7 +1504,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
             TimeSpan desiredValidTimeOfAccessToken)
         {
             // Get the account from the database cache. This shouldn't be an expensive operation.
-            var account = _accountRepository.Get(accountId, evaluateIfCachedAccountShouldBeRefreshed: true);
+            var account = _accountRepository.Get(accountId, eagerLoading: true);
 
             if (account == null)
             {
