@@ -8,10 +8,11 @@ namespace Welnodor.WebPortalClient.Models
     /// <summary>
     /// Codes fall in bands: -1 to -12 for general and software checks, -20s for machine GUID
     /// mismatches, -30 for the certificate, -48 to -50 for decoding, -60s for applications, -70s
-    /// for serial number, -100s for time period and -120 for audience.
+    /// for serial number, -100s for time period, -120 for audience and -130 when a key has no token.
     /// </summary>
     public enum LicenseTokenValidationResult
     {
+        NoTokenFound = -130,
         TokenAudienceMissingOrInvalid = -120,
         TokenTimePeriodErrorDueToInvalidSystemClock = -110,
         TokenTimePeriodTooLong = -103,

@@ -33,7 +33,7 @@ namespace Welnodor.WebPortalClient.Services
         private void OnCaseOrderTimeoutValidation(object state)
         {
             var currentCaseOrderData = GetCurrentOpenCaseOrderDataAtomic();
-            // Only a still-pending check can time out; Approved, Rejected or Exception results are
+            // Only a still-pending check can time out; Approved, Denied or Exception results are
             // never overwritten here.
             if (currentCaseOrderData.ValidationStatus == CaseOrderValidationStatus.Pending && currentCaseOrderData.IsExpired)
             {
@@ -105,7 +105,7 @@ namespace Welnodor.WebPortalClient.Services
             else if (task.IsCompleted)
             {
                 CaseOrderResult caseOrderResult = task.Result;
-                CaseOrderValidationStatus caseOrderValidationStatus = caseOrderResult.IsApproved ? CaseOrderValidationStatus.Approved : CaseOrderValidationStatus.Rejected;
+                CaseOrderValidationStatus caseOrderValidationStatus = caseOrderResult.IsApproved ? CaseOrderValidationStatus.Approved : CaseOrderValidationStatus.Denied;
                 UpdateStatus(openCaseOrderData, caseOrderValidationStatus, caseOrderResult, null, true);
             }
         }
