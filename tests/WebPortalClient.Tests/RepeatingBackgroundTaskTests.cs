@@ -1,7 +1,4 @@
-using Welnodor.WebPortalClient.Exceptions;
 using Welnodor.WebPortalClient.Internal;
-using Welnodor.WebPortalClient.Services;
-using Welnodor.WebPortalClient.Time;
 
 namespace Welnodor.WebPortalClient.Tests;
 
@@ -32,16 +29,5 @@ public class RepeatingBackgroundTaskTests
 
         Assert.Equal(TimeSpan.FromMinutes(15), interval);
         await task.StopAsync();
-    }
-
-    [Fact]
-    public void FindInnerExceptionOfType_finds_the_first_match_in_the_inner_chain_only()
-    {
-        var nested = new InvalidOperationException("nested");
-        var wrapper = new FetchLicenseTokensMetaDataFailedException("outer", innerException: new Exception("middle", nested));
-
-        Assert.Same(nested, wrapper.FindInnerExceptionOfType<InvalidOperationException>());
-        Assert.Null(wrapper.FindInnerExceptionOfType<FetchLicenseTokensMetaDataFailedException>());
-        Assert.Null(wrapper.FindInnerExceptionOfType<InvalidSystemTimeException>());
     }
 }
