@@ -1,4 +1,3 @@
-using Welnodor.WebPortalClient.DesignAccountSelectionDialog.Views;
 using Welnodor.WebPortalClient.Extensions;
 using Welnodor.WebPortalClient.Internal;
 using Welnodor.WebPortalClient.Models;

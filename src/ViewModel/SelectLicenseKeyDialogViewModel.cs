@@ -215,7 +215,7 @@ namespace Welnodor.WebPortalClient.ViewModel
                     $"{_licenseContext}, " +
                     $"LicenseKey={licenseKeyString})");
                 
-                this.SnackbarService.ShowError(Config.Translation["WebPortalSelectLicenseKeyDialog.SelectExpiredLicenseKeyError"]);
+                this.SnackbarService.ShowError(ConfigBase.Translation["WebPortalSelectLicenseKeyDialog.SelectExpiredLicenseKeyError"]);
 
                 // After an expired pick, the keys are fetched again and the dialog stays open.
                 // Because CancellationToken.None is passed, the cancel branch runs only if the
@@ -297,7 +297,7 @@ namespace Welnodor.WebPortalClient.ViewModel
                 this.LicenseKeyToActivate = "";
                 this.EnableAvailableLicenseKeysTab();
                 this.SnackbarService.ShowInfo(
-                    Config.Translation.StringFormat("WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.Success", activatedLicenseKey.Key),
+                    ConfigBase.Translation.StringFormat("WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.Success", activatedLicenseKey.Key),
                     TimeSpan.FromSeconds(5));
                 return;
             }
@@ -316,7 +316,7 @@ namespace Welnodor.WebPortalClient.ViewModel
                     ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.{nameof(SelectLicenseKeyDialogViewModel)}.{nameof(ActivateLicenseKeyAsync)} " +
                         "FailedWithLicenseKeyNotFound(" +
                         $"LicenseKey={licenseKey})");
-                    this.SnackbarService.ShowError(Config.Translation["WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.LicenseKeyNotFoundError"]);
+                    this.SnackbarService.ShowError(ConfigBase.Translation["WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.LicenseKeyNotFoundError"]);
                     return;
                 }
                 else if (ex.LicenseKeyAlreadyActivated)
@@ -324,7 +324,7 @@ namespace Welnodor.WebPortalClient.ViewModel
                     ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.{nameof(SelectLicenseKeyDialogViewModel)}.{nameof(ActivateLicenseKeyAsync)} " +
                         "FailedWithLicenseKeyAlreadyActivated(" +
                         $"LicenseKey={licenseKey})");
-                    this.SnackbarService.ShowError(Config.Translation["WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.LicenseKeyAlreadyActivatedError"]);
+                    this.SnackbarService.ShowError(ConfigBase.Translation["WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.LicenseKeyAlreadyActivatedError"]);
                     return;
                 }
                 else if (ex.LicenseOrLicenseKeyAlreadyExpired)
@@ -332,7 +332,7 @@ namespace Welnodor.WebPortalClient.ViewModel
                     ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.{nameof(SelectLicenseKeyDialogViewModel)}.{nameof(ActivateLicenseKeyAsync)} " +
                         "FailedWithLicenseOrLicenseKeyAlreadyExpired(" +
                         $"LicenseKey={licenseKey})");
-                    this.SnackbarService.ShowError(Config.Translation["WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.LicenseOrLicenseKeyAlreadyExpiredError"]);
+                    this.SnackbarService.ShowError(ConfigBase.Translation["WebPortalSelectLicenseKeyDialog.ActivateLicenseKey.LicenseOrLicenseKeyAlreadyExpiredError"]);
                     return;
                 }
                 else if (ex.UserLoginRequired)
