@@ -2,7 +2,6 @@ using DentalConfig;
 
 using Welnodor.WebPortalClient.Api;
 using Welnodor.WebPortalClient.Api.LicenseServer;
-using Welnodor.WebPortalClient.Api.LicenseServer.Messages;
 using Welnodor.WebPortalClient.Api.WebPortal;
 using Welnodor.WebPortalClient.Api.WebPortal.Messages;
 using Welnodor.WebPortalClient.ClientDataStore;
@@ -11,8 +10,6 @@ using Welnodor.WebPortalClient.Internal;
 using Welnodor.WebPortalClient.Models;
 using Welnodor.WebPortalClient.Models.Commands;
 using Welnodor.WebPortalClient.Models.Events;
-using Welnodor.WebPortalClient.Models.Repositories;
-using Welnodor.WebPortalClient.Provider;
 using Welnodor.WebPortalClient.Services;
 using Welnodor.WebPortalClient.Services.Handlers;
 using Welnodor.WebPortalClient.Services.UI;
@@ -520,8 +517,8 @@ namespace Welnodor.WebPortalClient
 		{
 			// The argument checks run before the disposal check, so null arguments throw even on a
 			// disposed client.
-			userId.EnsureArgumentNotNull(nameof(userId));
-			identityProvider.EnsureArgumentNotNull(nameof(identityProvider));
+			Verify.EnsureArgumentNotNull(userId, nameof(userId));
+			Verify.EnsureArgumentNotNull(identityProvider, nameof(identityProvider));
 
 			if (!IsDisposedOrDisposing)
 				return _accountService.Get(userId, identityProvider, eagerLoading);
@@ -657,7 +654,7 @@ namespace Welnodor.WebPortalClient
 		{
 			try
 			{
-				await _sessionService.RefreshActiveAccountSessionAsync(default, desiredValidTimeOfTheAuthenticationToken);
+				await _sessionService.RefreshActiveAccountSessionAsync(CancellationToken.None, desiredValidTimeOfTheAuthenticationToken);
 				var account = GetActiveAccount(true);
 
 				// The session is refreshed first and the account read afterwards. The result is
