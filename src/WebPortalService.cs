@@ -601,7 +601,7 @@ namespace Welnodor.WebPortalClient
             // enforced.
             LoginFlowConfig loginFlowSettings = new LoginFlowConfig
             {
-                SupportedLoginFlows = new[] { LoginFlow.WelnodorCredentials },
+                SupportedLoginFlows = new[] { LoginFlow.Default },
                 ShowMessageIfSingleSignOnFailedBecauseSessionExpired = false,
                 SingleSignOnFailedBecauseSessionExpiredMessageTitle = "WebPortalSingleSignOnFailedBecauseSessionExpiredMessageTitle",
                 SingleSignOnFailedBecauseSessionExpiredMessage = "WebPortalSingleSignOnFailedBecauseSessionExpiredMessage",
@@ -666,8 +666,8 @@ namespace Welnodor.WebPortalClient
                     },
                     // configuration specific stuff
                     SessionKeyProvider = new KeyProvider(keyConfiguration.SessionCertificates, keyConfiguration.AppInfoMessageKeys, webPortalEnvironment),
-                    LicenseKeyProvider = new KeyProvider(keyConfiguration.LicenseCertificates, keyConfiguration.AppInfoMessageKeys, webPortalEnvironment, isForLicenseProvider: true),
-                    WebPortalClientFlags = PriorityList.IsSensitiveDataLoggingEnabled() ? WebPortalClientFlags.ServerStatistics | WebPortalClientFlags.AllowAuthenticationInfoLogging : WebPortalClientFlags.None,
+                    LicenseKeyProvider = new KeyProvider(keyConfiguration.LicenseCertificates, keyConfiguration.AppInfoMessageKeys, webPortalEnvironment, allowEmptyCertificateStore: true),
+                    WebPortalClientFlags = PriorityList.IsSensitiveDataLoggingEnabled() ? WebPortalClientFlags.LogWebPortalUrls | WebPortalClientFlags.TraceSensitiveData : WebPortalClientFlags.None,
                     IsSoftwareLicenseModuleEnabled = ConfigBase.ApplicationSettings.MaintenanceSoftLicenseAllowed,
                     LicenseServerEnvironment = licenseServerEnvironment,
                     LicenseEvaluationDueTime = DentalConfig.ConfigBase.ApplicationSettings.PortalClientLicenseEvaluationDueTime,
@@ -1418,7 +1418,7 @@ namespace Welnodor.WebPortalClient
                 }
 
                 // Every flow other than credentials is treated as single sign-on below.
-                if (loginFlow == LoginFlow.WelnodorCredentials)
+                if (loginFlow == LoginFlow.Default)
                 {
                     if (didActiveAccountHaveSingleSignOnSession)
                     {
@@ -2390,7 +2390,7 @@ namespace Welnodor.WebPortalClient
         {
             // A maintenance failure is only counted. It raises no public event and does not
             // refresh the error reporting metadata.
-            if (e.ErrorCause == AccountLoginFailedReason.Maintenance)
+            if (e.ErrorCause == LoginErrorCause.MaintenanceMode)
             {
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorWPSMaintenance");
             }
@@ -3135,7 +3135,7 @@ namespace Welnodor.WebPortalClient
             {
                 // Every failure is rethrown as WebView2RuntimeNotFoundException with the original
                 // exception as inner exception.
-                throw new WebView2RuntimeNotFoundException(ex.Message, ex);
+                throw new Exceptions.WebView2RuntimeNotFoundException(ex.Message, ex);
             }
         }
     }
