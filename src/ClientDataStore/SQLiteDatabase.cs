@@ -1,4 +1,5 @@
 using System.Data.SQLite;
+using System.IO;
 using DentalConfig;
 using Welnodor.WebPortalClient.ClientDataStore.Commands;
 using Welnodor.WebPortalClient.Exceptions;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace Welnodor.WebPortalClient.Internal
 {
@@ -7,7 +8,7 @@ namespace Welnodor.WebPortalClient.Internal
     /// </summary>
     internal static class Verify
     {
-        public static void EnsureArgumentNotNull<T>(T value, String name) where T : class
+        public static void EnsureArgumentNotNull<T>(T value, [CallerArgumentExpression(nameof(value))] String name = null) where T : class
         {
             if (value == null)
             {

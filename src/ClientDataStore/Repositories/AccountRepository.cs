@@ -4,7 +4,6 @@ using System.Linq;
 
 using Welnodor.WebPortalClient.ClientDataStore.Commands;
 using Welnodor.WebPortalClient.ClientDataStore.Entities;
-using Welnodor.WebPortalClient.Internal.Models;
 using Welnodor.WebPortalClient.Models;
 
 namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
