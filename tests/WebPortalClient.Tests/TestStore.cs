@@ -16,7 +16,7 @@ internal sealed class TestStore : IDisposable
         logger ??= new ListLogger();
         IDatabaseMigrator migrator = DatabaseMigratorFactory.CreateDefaultMigrator(new DatabaseMigratorConfiguration(), logger);
         var connection = await SQLiteDatabase.CreateAndOpenConnectionAsync(Path, logger, migrator, resetDatabase);
-        return new SQLiteRepositoryProvider(connection, logger, TestKeys.KeyProviderFor(Keys.CertificateBase64), token => 0);
+        return new SQLiteRepositoryProvider(connection, logger, TestKeys.KeyProviderFor(Keys.CertificateBase64), _ => (int)Models.LicenseTokenValidationResult.CertificateNotFound);
     }
 
     public void Dispose()
