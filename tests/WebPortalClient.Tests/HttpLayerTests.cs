@@ -6,6 +6,13 @@ using Welnodor.WebPortalClient.Api.LicenseServer.Requests;
 using Welnodor.WebPortalClient.Api.LicenseServer.Responses;
 using Welnodor.WebPortalClient.Exceptions;
 using Welnodor.WebPortalClient.Internal;
+using Welnodor.WebPortalClient.Api.WebPortal;
+using Welnodor.WebPortalClient.Api.WebPortal.Requests;
+using Welnodor.WebPortalClient.Api.WebPortal.Responses;
+using Welnodor.WebPortalClient.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PortalServer;
 
 namespace Welnodor.WebPortalClient.Tests;
 
@@ -66,5 +73,29 @@ public class HttpLayerTests
         Assert.False(refused.IsSuccess());
         Assert.Equal("Invalid response signature", refused.ErrorMessage);
         Assert.IsType<InvalidSignatureException>(refused.Exception);
+    }
+
+    [Fact]
+    public async Task RefreshToken_posts_to_the_refreshToken_link_and_a_410_carries_the_error_body()
+    {
+        using var server = StandInServer.Start(users: new[] { ("alice", "secret") });
+        using var store = new TestStore();
+        var config = TestClient.CreateConfig(server, Path.GetTempPath());
+        var apiClient = new WebPortalApiClient(Logger.Ignore, config.WebPortalApiClientConfig, new WebPortalRequestContextProvider(await store.OpenAsync()),
+            Guid.NewGuid(), new Dictionary<string, string>(), new ResponseSignaturValidator(config.SessionKeyProvider));
+        var links = await apiClient.GetApiLinksAsync(new ApiLinksRequest("test-client", "1.0", ApiVersion.V1, "App", new Version(1, 0), "Vendor", 1, null, 1), CancellationToken.None);
+        var context = new WebPortalRequestContext(ApiVersion.V1, null, ApiLinks.CreateFromLinks(links.Content));
+        var login = JObject.Parse(server.CreateLoginMessageJson("alice"));
+        var request = new RefreshTokenRequest { GrantType = "refresh_token", RefreshToken = (string)login["refreshToken"], ClientId = "test-client" };
+
+        var refreshed = await apiClient.RefreshToken(request, context);
+        server.ExpireSession((string)login["sessionId"]);
+        var expired = await apiClient.RefreshToken(request, context);
+
+        Assert.True(refreshed.IsSuccess());
+        Assert.Equal((string)login["refreshToken"], refreshed.Content.RefreshToken);
+        Assert.NotEqual((string)login["accessToken"], refreshed.Content.AccessToken);
+        Assert.Equal(HttpStatusCode.Gone, expired.StatusCode);
+        Assert.Equal("Session expired", JsonConvert.DeserializeObject<ErrorResponse>(expired.ErrorMessage).Error);
     }
 }
