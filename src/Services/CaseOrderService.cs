@@ -69,13 +69,12 @@ namespace Welnodor.WebPortalClient.Services
                 throw new ArgumentNullException(nameof(request));
             }
 
-            if (!_accountService.TryGetActiveAccountId(out var accountId) && accountId.HasValue)
+            if (!_accountService.TryGetActiveAccountId(out var accountId) || !accountId.HasValue)
             {
                 const string errorMessage = "The case order cannot be verified. An active account is required for this operation.";
                 throw CreateAndReportInvalidOperationException(errorMessage, $"WebPortalClient.CaseOrderService.OpenCaseAsync NoActiveAccount (AccountId={accountId}, CaseOrderId={request.CaseInfo?.OrderId})");
             }
 
-            // Without an active account id, -1 is passed to the license lookup.
             var licenseKey = _licenseService.GetActiveLicenseKey(accountId ?? -1);
             // Computed before the license check so the failure events can log the behavior. With a
             // null key it falls back to the context's value or None.

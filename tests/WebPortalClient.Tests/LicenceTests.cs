@@ -154,3 +154,61 @@ public class LicenceTests
     }
 }
 
+/// <summary>
+/// Case orders. CaseOrderValidationData numbers operations in a static counter that every new
+/// WebPortalClient advances, so these run alone: a client started by a parallel test would make
+/// the pending result look outdated.
+/// </summary>
+[CollectionDefinition(nameof(LicenceCaseOrderTests), DisableParallelization = true)]
+[Collection(nameof(LicenceCaseOrderTests))]
+public class LicenceCaseOrderTests
+{
+    private static OpenCaseOrder CaseOrder() => new()
+    {
+        CaseInfo = CaseInfoBuilder.NewCaseInfo("import-1", "order-1").WithProjectGuid(Guid.NewGuid()).Create(),
+        ProjectName = "project",
+        DesignGuid = Guid.NewGuid(),
+        ProductModeName = "standard",
+    };
+
+    /// <summary>Asks for approval of an open case and waits for the result handler.</summary>
+    private static async Task<CaseOrderValidationReport> OpenCaseAsync(WebPortalClient client)
+    {
+        var done = new TaskCompletionSource<CaseOrderValidationReport>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var status = client.CaseOrderValidationService.UpdateAndApproveOpenCaseOrder(CaseOrder(), new CaseOrderValidationContext(),
+            s => done.TrySetResult(s.GetOpenCaseOrderValidationReport()), CancellationToken.None, out var sent);
+        Assert.True(sent);
+        Assert.Equal(CaseOrderValidationStatus.Pending, status);
+        return await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task An_open_case_is_not_approved_without_an_active_licence_key()
+    {
+        using var server = LicenceTests.StartServer();
+        using var test = TestClient.Start(server);
+        await LicenceTests.LogInAsync(test.Client, server);
+
+        var report = await OpenCaseAsync(test.Client);
+
+        Assert.Equal(CaseOrderValidationStatus.Exception, report.Status);
+        Assert.Null(report.CaseOrderResult);
+        var reason = Assert.IsType<InvalidOperationException>(Assert.IsType<AggregateException>(report.Exception).InnerException);
+        Assert.Equal("The case order cannot be verified. No software license key found.", reason.Message);
+        Assert.Equal(0, server.RequestCount("/licensing"));
+    }
+
+    [Fact]
+    public async Task An_open_case_without_an_active_account_reports_the_missing_account()
+    {
+        using var server = LicenceTests.StartServer();
+        using var test = TestClient.Start(server);
+        Assert.True(await test.Client.InitializeAsync());
+
+        var report = await OpenCaseAsync(test.Client);
+
+        Assert.Equal(CaseOrderValidationStatus.Exception, report.Status);
+        var reason = Assert.IsType<InvalidOperationException>(Assert.IsType<AggregateException>(report.Exception).InnerException);
+        Assert.Equal("The case order cannot be verified. An active account is required for this operation.", reason.Message);
+    }
+}
