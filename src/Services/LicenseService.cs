@@ -343,9 +343,10 @@ namespace Welnodor.WebPortalClient.Services
                 {
                     ErrorReporting.AddSessionEvent($"WebPortalClient.LicenseService.RequestSoftwareLicenseAsync FailedWithInvalidSystemTimeException({invalidSystemTimeException.SystemTimeEvaluationResult})");
                     result.SystemTimeEvaluationResult = invalidSystemTimeException.SystemTimeEvaluationResult;
-                    // The measured skew is stored so later corrected times use it. The result is
+                    // The measured skew is stored so later corrected times use it; the result's skew
+                    // is trusted - system, the stored one system - trusted. The result is
                     // returned without an exception so callers handle it as a system-time problem.
-                    _systemTimeEvaluationService.SetLastMeasuredClockSkew(invalidSystemTimeException.SystemTimeEvaluationResult.ClockSkew!.Value);
+                    _systemTimeEvaluationService.SetLastMeasuredClockSkew(-invalidSystemTimeException.SystemTimeEvaluationResult.ClockSkew!.Value);
                     return result;
                 }
 
