@@ -27,6 +27,11 @@ namespace Welnodor.WebPortalClient
         private readonly LicenseKeyRepository _licenseKeyRepository;
         private readonly FileSystemWatcher _fileWatcher;
         private readonly Timer _timer;
+        /// <summary>
+        /// Held by a running tick and by Dispose, so the store is not read once the client goes on
+        /// to close it.
+        /// </summary>
+        private readonly object _tickGate = new();
 
         /// <summary>
         /// Highest LocalId dispatched so far. Only events after it are fetched.
@@ -90,7 +95,8 @@ namespace Welnodor.WebPortalClient
                 return;
             }
 
-            _disposedOrDisposing = false;
+            lock (_tickGate)
+                _disposedOrDisposing = false;
 
             _fileWatcher.Dispose();
             _timer.Dispose();
@@ -119,7 +125,12 @@ namespace Welnodor.WebPortalClient
 
         private void OnTimerTick(object state)
         {
-            ProcessLatestEvents();
+            // A tick queued before Dispose may still fire after it: it reads nothing then.
+            lock (_tickGate)
+            {
+                if (_disposedOrDisposing == null)
+                    ProcessLatestEvents();
+            }
         }
 
         private void OnDatabaseFileChanged(object sender, FileSystemEventArgs e)
