@@ -165,9 +165,7 @@ namespace Welnodor.WebPortalClient.Internal
             var mutexAcquired = false;
             try
             {
-                // Waiting on a named mutex together with the token's handle works only on Windows;
-                // elsewhere the mutex is waited on alone (the token was checked just above).
-                mutexAcquired = OperatingSystem.IsWindows() ? _mutex.WaitOne(token) : _mutex.WaitOne();
+                mutexAcquired = _mutex.WaitOne(token);
                 // A false result from this wait is treated as an error, not as a timeout.
                 if (!mutexAcquired)
                 {
