@@ -1,5 +1,4 @@
 using PortalServer;
-using Welnodor.WebPortalClient.Api.WebPortal.Messages;
 using Welnodor.WebPortalClient.Exceptions;
 using Welnodor.WebPortalClient.Models;
 
@@ -16,9 +15,7 @@ public class CloudOperationsTests
         var test = TestClient.Start(server);
         test.Config.GetLicenseCheckData = () => "license-check-data";
         Assert.True(await test.Client.InitializeAsync());
-        var json = server.CreateLoginMessageJson(User);
-        Assert.Equal(JsonParser.MessageType.Login, JsonParser.DetectMessageTypeFromJsonString(json));
-        Assert.NotNull(await test.Client.SetLoginResultAsync(new LoginResult(LoginStatus.Success, JsonParser.Deserialize<LoginMessage>(json))));
+        Assert.NotNull(await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(User)));
         return test;
     }
 

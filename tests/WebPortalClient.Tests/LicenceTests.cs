@@ -1,6 +1,5 @@
 using KernelSharedPage;
 using PortalServer;
-using Welnodor.WebPortalClient.Api.WebPortal.Messages;
 using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.Exceptions;
 using Welnodor.WebPortalClient.Models;
@@ -19,9 +18,7 @@ public class LicenceTests
     internal static async Task<Account> LogInAsync(WebPortalClient client, StandInServer server)
     {
         Assert.True(await client.InitializeAsync());
-        var json = server.CreateLoginMessageJson(User);
-        Assert.Equal(JsonParser.MessageType.Login, JsonParser.DetectMessageTypeFromJsonString(json));
-        var account = await client.SetLoginResultAsync(new LoginResult(LoginStatus.Success, JsonParser.Deserialize<LoginMessage>(json)));
+        var account = await TestClient.LogInAsync(client, server.CreateLoginMessageJson(User));
         Assert.NotNull(account);
         return account;
     }
@@ -101,7 +98,7 @@ public class LicenceTests
         config.LicenseEvaluationDueTime = 0;
         // The host reports the stored token expired; it accepts no token.
         config.LicenseTokenValidationHandler = _ => (int)LicenseTokenValidationResult.TokenTimePeriodExpired;
-        var provider = OpenStore(config);
+        var provider = TestClient.OpenStore(config);
         using var client = new WebPortalClient(config, Logger.Ignore, new WebPortalAppInfo { MachineGuidL = "machine-l", MachineGuidN = "machine-n", MachineGuidHW = "machine-hw", MachineGuid = "machine" }, provider);
         var account = await LogInAsync(client, server);
         var context = Context(client);
@@ -125,14 +122,6 @@ public class LicenceTests
     private sealed class Removal(Action remove) : IDisposable
     {
         public void Dispose() { try { remove(); } catch (IOException) { } }
-    }
-
-    /// <summary>As TestClient.Open, keeping the repositories so a test can put a key in the store.</summary>
-    private static SQLiteRepositoryProvider OpenStore(WebPortalConfig config)
-    {
-        var migrator = DatabaseMigratorFactory.CreateDefaultMigrator(new DatabaseMigratorConfiguration(), Logger.Ignore);
-        var connection = SQLiteDatabase.CreateAndOpenConnectionAsync(config.DataStorePath, Logger.Ignore, migrator, config.ResetDatabase).GetAwaiter().GetResult();
-        return new SQLiteRepositoryProvider(connection, Logger.Ignore, config.SessionKeyProvider, config.LicenseTokenValidationHandler);
     }
 
     /// <summary>

@@ -2,8 +2,6 @@ using System.IdentityModel.Tokens.Jwt;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using PortalServer;
-using Welnodor.WebPortalClient.Api.WebPortal.Messages;
-using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.Models;
 
 namespace Welnodor.WebPortalClient.Tests;
@@ -21,7 +19,7 @@ public class LoginTests
         using var test = await StartAsync(server);
         var events = Record(test.Client);
 
-        var account = await LogInAsync(test.Client, await PostLoginFormAsync(server, Ada, "pw"));
+        var account = await TestClient.LogInAsync(test.Client, await PostLoginFormAsync(server, Ada, "pw"));
 
         Assert.True(account!.IsLoggedIn());
         var active = test.Client.GetActiveAccount();
@@ -46,8 +44,8 @@ public class LoginTests
         var otherRefreshToken = JObject.Parse(server.CreateLoginMessageJson(Ada));
         otherRefreshToken["refreshToken"] = Guid.NewGuid().ToString();
 
-        Assert.Null(await LogInAsync(test.Client, foreign.ToString()));
-        Assert.Null(await LogInAsync(test.Client, otherRefreshToken.ToString()));
+        Assert.Null(await TestClient.LogInAsync(test.Client, foreign.ToString()));
+        Assert.Null(await TestClient.LogInAsync(test.Client, otherRefreshToken.ToString()));
 
         Assert.Empty(test.Client.GetAccountList());
         Assert.Equal(new[] { "loginFailed", "loginFailed" }, events);
@@ -58,7 +56,7 @@ public class LoginTests
     {
         using var server = StandInServer.Start(users: new[] { (Ada, "pw") });
         using var test = await StartAsync(server);
-        var account = await LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
+        var account = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
 
         var info = await test.Client.GetAuthenticationInfoAsync();
 
@@ -72,7 +70,7 @@ public class LoginTests
     {
         using var server = StandInServer.Start(users: new[] { (Ada, "pw") });
         using var test = await StartAsync(server);
-        var account = await LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
+        var account = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
 
         // On Windows the browser's cookies are cleared next and AccountLoggedOut follows; that
         // step needs WPF's Application.Current and does not run here.
@@ -89,8 +87,8 @@ public class LoginTests
     {
         using var server = StandInServer.Start(users: new[] { (Ada, "pw"), (Bob, "pw") });
         using var test = await StartAsync(server);
-        var ada = await LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
-        var bob = await LogInAsync(test.Client, server.CreateLoginMessageJson(Bob));
+        var ada = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
+        var bob = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Bob));
         var changed = new List<ActiveAccountChangedEventArgs>();
         var removed = new List<AccountRemovedEventArgs>();
         test.Client.ActiveAccountChanged += (_, e) => changed.Add(e);
@@ -118,7 +116,7 @@ public class LoginTests
         var heard = new TaskCompletionSource<AccountLoggedInEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         second.AccountLoggedIn += (_, e) => heard.TrySetResult(e);
 
-        var account = await LogInAsync(first.Client, server.CreateLoginMessageJson(Ada));
+        var account = await TestClient.LogInAsync(first.Client, server.CreateLoginMessageJson(Ada));
 
         var e = await heard.Task.WaitAsync(Wait);
         Assert.Equal(first.Client.ClientId, e.ClientId);
@@ -133,7 +131,7 @@ public class LoginTests
         var config = TestClient.CreateConfig(server, folder);
         var client = TestClient.Open(config);
         Assert.True(await client.InitializeAsync());
-        var account = await LogInAsync(client, server.CreateLoginMessageJson(Ada));
+        var account = await TestClient.LogInAsync(client, server.CreateLoginMessageJson(Ada));
 
         client.Dispose();
 
@@ -178,13 +176,6 @@ public class LoginTests
         return await response.Content.ReadAsStringAsync();
     }
 
-    /// <summary>Parses the message as LoginWindow does and hands it to the client as LoginViewModel.SetLoginResult does.</summary>
-    private static Task<Account> LogInAsync(WebPortalClient client, string json)
-    {
-        Assert.Equal(JsonParser.MessageType.Login, JsonParser.DetectMessageTypeFromJsonString(json));
-        return client.SetLoginResultAsync(new LoginResult(LoginStatus.Success, JsonParser.Deserialize<LoginMessage>(json)));
-    }
-
     private static List<string> Record(WebPortalClient client)
     {
         var events = new List<string>();
@@ -198,9 +189,7 @@ public class LoginTests
     /// <summary>The sessions of an account as the store file holds them, read through a second connection.</summary>
     private static IReadOnlyList<Session> StoredSessions(TestClient test, long accountId)
     {
-        var migrator = DatabaseMigratorFactory.CreateDefaultMigrator(new DatabaseMigratorConfiguration(), Logger.Ignore);
-        var connection = SQLiteDatabase.CreateAndOpenConnectionAsync(test.StorePath, Logger.Ignore, migrator, false).GetAwaiter().GetResult();
-        using var store = new SQLiteRepositoryProvider(connection, Logger.Ignore, test.Config.SessionKeyProvider, test.Config.LicenseTokenValidationHandler);
+        using var store = TestClient.OpenStore(test.Config);
         return store.SessionRepository.FindAllByAccount(accountId);
     }
 }

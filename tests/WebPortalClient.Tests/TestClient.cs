@@ -2,6 +2,7 @@ using PortalServer;
 using Welnodor.WebPortalClient.Api;
 using Welnodor.WebPortalClient.Api.LicenseServer;
 using Welnodor.WebPortalClient.Api.WebPortal;
+using Welnodor.WebPortalClient.Api.WebPortal.Messages;
 using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.KeyProviders;
 using Welnodor.WebPortalClient.Models;
@@ -101,12 +102,22 @@ internal sealed class TestClient : IDisposable
     }
 
     /// <summary>As CreateWebPortalServiceAsync: migrator, connection, repositories, client.</summary>
-    public static WebPortalClient Open(WebPortalConfig config)
+    public static WebPortalClient Open(WebPortalConfig config) =>
+        new(config, Logger.Ignore, new WebPortalAppInfo { MachineGuidL = "machine-l", MachineGuidN = "machine-n", MachineGuidHW = "machine-hw", MachineGuid = "machine" }, OpenStore(config));
+
+    /// <summary>The store of the configuration, opened as CreateWebPortalServiceAsync opens it.</summary>
+    public static SQLiteRepositoryProvider OpenStore(WebPortalConfig config)
     {
         var migrator = DatabaseMigratorFactory.CreateDefaultMigrator(new DatabaseMigratorConfiguration(), Logger.Ignore);
         var connection = SQLiteDatabase.CreateAndOpenConnectionAsync(config.DataStorePath, Logger.Ignore, migrator, config.ResetDatabase).GetAwaiter().GetResult();
-        var repositoryProvider = new SQLiteRepositoryProvider(connection, Logger.Ignore, config.SessionKeyProvider, config.LicenseTokenValidationHandler);
-        return new WebPortalClient(config, Logger.Ignore, new WebPortalAppInfo { MachineGuidL = "machine-l", MachineGuidN = "machine-n", MachineGuidHW = "machine-hw", MachineGuid = "machine" }, repositoryProvider);
+        return new SQLiteRepositoryProvider(connection, Logger.Ignore, config.SessionKeyProvider, config.LicenseTokenValidationHandler);
+    }
+
+    /// <summary>Parses the login page's message as LoginWindow does and hands it on as LoginViewModel.SetLoginResult does.</summary>
+    public static Task<Account> LogInAsync(WebPortalClient client, string json)
+    {
+        Assert.Equal(JsonParser.MessageType.Login, JsonParser.DetectMessageTypeFromJsonString(json));
+        return client.SetLoginResultAsync(new LoginResult(LoginStatus.Success, JsonParser.Deserialize<LoginMessage>(json)));
     }
 
     public void Dispose()
