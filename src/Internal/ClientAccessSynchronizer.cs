@@ -165,7 +165,8 @@ namespace Welnodor.WebPortalClient.Internal
             var mutexAcquired = false;
             try
             {
-                mutexAcquired = _mutex.WaitOne(token);
+                // Off Windows a named mutex cannot be waited on with the token's handle: wait on it alone (the token was checked above).
+                mutexAcquired = OperatingSystem.IsWindows() ? _mutex.WaitOne(token) : _mutex.WaitOne();
                 // A false result from this wait is treated as an error, not as a timeout.
                 if (!mutexAcquired)
                 {

@@ -113,8 +113,9 @@ public class LicenceTests
         var check = await checks.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal(SoftwareLicenseCheckRequiredTrigger.ExpiredToken, check.TriggeredBy);
         Assert.Equal("TEST-KEY-1", check.LicenseKey);
-        // The failed refresh is reported (not as a login matter) before the key goes.
-        lock (errors) Assert.Contains(errors, e => !e.IsCritical && e.UserId == account.UserId);
+        // The refresh reaches the licence server, whose 403 is reported (not as a login matter) before the key goes.
+        Assert.Equal(1, server.RequestCount("/licensing/tokens/refresh"));
+        lock (errors) Assert.Contains(errors, e => !e.IsCritical && e.UserId == account.UserId && e.Exception.ToString().Contains("StatusCode=403"));
         Assert.Null(client.LicenseService.GetActiveLicenseKey(account.Id));
         Assert.Empty(client.LicenseService.GetAllLicenseKeysForAccount(account.Id));
     }

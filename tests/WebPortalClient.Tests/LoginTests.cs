@@ -52,17 +52,57 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task Authentication_info_gives_the_user_and_token_of_the_active_session()
+    public async Task Authentication_info_refreshes_a_token_near_its_end_and_stores_the_new_one()
     {
         using var server = StandInServer.Start(users: new[] { (Ada, "pw") });
         using var test = await StartAsync(server);
         var account = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
 
         var info = await test.Client.GetAuthenticationInfoAsync();
-
         Assert.Equal(Ada, info!.UserId);
         Assert.Equal(account!.Session.AccessToken, info.AccessToken);
         Assert.Equal(0, server.RequestCount("/refreshToken"));
+
+        server.AccessTokenLifetime = TimeSpan.FromMinutes(2);
+        await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
+        var stale = test.Client.GetActiveAccount()!.Session.AccessToken;
+
+        info = await test.Client.GetAuthenticationInfoAsync();
+
+        Assert.Equal(1, server.RequestCount("/refreshToken"));
+        Assert.NotEqual(stale, info!.AccessToken);
+        Assert.Equal(info.AccessToken, StoredSessions(test, account.Id).Single().AccessToken);
+    }
+
+    [Fact]
+    public async Task A_session_the_portal_ended_logs_the_account_out_and_a_terminated_one_is_logged_out_as_terminated()
+    {
+        using var server = StandInServer.Start(users: new[] { (Ada, "pw"), (Bob, "pw") });
+        using var test = await StartAsync(server);
+        using var otherApplication = OpenOtherApplication(test);
+        var loggedOut = new List<AccountLoggedOutEventArgs>();
+        test.Client.AccountLoggedOut += (_, e) => loggedOut.Add(e);
+        var heard = new TaskCompletionSource<AccountLoggedOutEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        otherApplication.AccountLoggedOut += (_, e) => { if (e.Trigger == LogoutTrigger.SessionTerminated) heard.TrySetResult(e); };
+        server.AccessTokenLifetime = TimeSpan.FromMinutes(2);
+
+        var ada = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Ada));
+        server.ExpireSession(ada!.SessionUuid);
+        Assert.Null(await test.Client.GetAuthenticationInfoAsync());
+        Assert.False(test.Client.GetAccount(ada.Id)!.IsLoggedIn());
+        Assert.Equal(LogoutTrigger.ExpiredOrInvalidSession, Assert.Single(loggedOut).Trigger);
+
+        // Terminated: the session is marked terminating and its account logged out with the
+        // portal's message. This instance's own AccountLoggedOut follows the Windows-only cookie
+        // clearing, so the logout is observed as another application on the store sees it.
+        var bob = await TestClient.LogInAsync(test.Client, server.CreateLoginMessageJson(Bob));
+        server.TerminateSession(bob!.SessionUuid, "ended by the administrator");
+        Assert.Null(await test.Client.GetAuthenticationInfoAsync());
+        Assert.False(test.Client.GetAccount(bob.Id)!.IsLoggedIn());
+        Assert.Empty(StoredSessions(test, bob.Id));
+        var e = await heard.Task.WaitAsync(Wait);
+        Assert.Equal(bob.Id, e.AccountId);
+        Assert.Equal("ended by the administrator", e.ServerMessage);
     }
 
     [Fact]
@@ -124,16 +164,23 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task After_shut_down_the_client_does_no_more_work_and_the_store_opens_again()
+    public async Task After_shut_down_the_session_evaluation_stops_and_the_store_opens_again()
     {
         using var server = StandInServer.Start(users: new[] { (Ada, "pw") });
         var folder = Directory.CreateTempSubdirectory("wpc-test").FullName;
         var config = TestClient.CreateConfig(server, folder);
+        config.SessionTimerDefaultDueTime = 1;
+        config.SessionTimerDueTimeAfterAccountLoginStateChanged = 1;
+        server.AccessTokenLifetime = TimeSpan.FromMinutes(2);
         var client = TestClient.Open(config);
         Assert.True(await client.InitializeAsync());
         var account = await TestClient.LogInAsync(client, server.CreateLoginMessageJson(Ada));
+        await WaitUntilAsync(() => server.RequestCount("/refreshToken") >= 2);
 
         client.Dispose();
+        var refreshes = server.RequestCount("/refreshToken");
+        await Task.Delay(TimeSpan.FromSeconds(2)); // two evaluation intervals
+        Assert.Equal(refreshes, server.RequestCount("/refreshToken"));
 
         Assert.False(await client.InitializeAsync());
         var reopened = TestClient.Open(config);
@@ -191,5 +238,15 @@ public class LoginTests
     {
         using var store = TestClient.OpenStore(test.Config);
         return store.SessionRepository.FindAllByAccount(accountId);
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow + Wait;
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            await Task.Delay(50);
+        }
     }
 }
