@@ -161,15 +161,19 @@ public class LicenceCaseOrderTests
         ProductModeName = "standard",
     };
 
-    /// <summary>Asks for approval of an open case and waits for the result handler.</summary>
+    /// <summary>
+    /// Asks for approval of an open case and waits for the result handler. A request that fails at
+    /// once may already have its final status when the call returns.
+    /// </summary>
     private static async Task<CaseOrderValidationReport> OpenCaseAsync(WebPortalClient client)
     {
         var done = new TaskCompletionSource<CaseOrderValidationReport>(TaskCreationOptions.RunContinuationsAsynchronously);
         var status = client.CaseOrderValidationService.UpdateAndApproveOpenCaseOrder(CaseOrder(), new CaseOrderValidationContext(),
             s => done.TrySetResult(s.GetOpenCaseOrderValidationReport()), CancellationToken.None, out var sent);
         Assert.True(sent);
-        Assert.Equal(CaseOrderValidationStatus.Pending, status);
-        return await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        var report = await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Contains(status, new[] { CaseOrderValidationStatus.Pending, report.Status });
+        return report;
     }
 
     [Fact]
