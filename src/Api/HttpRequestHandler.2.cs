@@ -172,11 +172,15 @@ class HttpRequestHandler
                 _logger.Write(Priority.Trace, $"HTTP response received (RequestId={requestId}, StatusCode={response.StatusCode})");
 
                 result.StatusCode = response.StatusCode;
-                // An empty body fails even with a 2xx status, and such a reply is never marked
-                // retryable.
+                // An empty body fails even with a 2xx status, and such a reply is marked
+                // retryable only for an error status in the retry list.
                 if (response.Content == null || response.Content.Headers.ContentLength == 0)
                 {
                     result.ErrorMessage = "Response content was null";
+                    if (!response.IsSuccessStatusCode && retryStatusCodes.Contains(response.StatusCode))
+                    {
+                        result.ShouldAttemptRetry = true;
+                    }
                     _logger.Write(Priority.Trace, $"Request failed because response content was NULL (RequestId={requestId}, Method={request.Method}, URI={request.RequestUri})");
 
                     return result;
