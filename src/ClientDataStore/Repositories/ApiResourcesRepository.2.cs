@@ -22,6 +22,8 @@ internal sealed class ApiResourcesRepository : Repository
         // Links are validated on every read, so a stored set whose signature no longer verifies
         // makes Get throw rather than return it.
         var resourcesEntity = GetApiResources.Execute(GetConnection(), Logger, version);
+        if (resourcesEntity == null)
+            return null;
 
         //This throws if something is wrong with the links
         new ApiLinksValidation(resourcesEntity.DataV1?.Links, resourcesEntity.Signature, _keyProvider).EnsureSucceeded();
