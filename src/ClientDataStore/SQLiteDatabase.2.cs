@@ -160,7 +160,11 @@ internal static class SQLiteDatabase
         logger.Info("A .delete file exists. Trying to delete that file and the database.");
         try
         {
-            var filesToDelete = new[] { path, deleteMarkerFile };
+            // An empty file is a marker and the database at path is still the old one. A non-empty
+            // file is the renamed old database, so the file at path is new and must be kept.
+            var filesToDelete = new FileInfo(deleteMarkerFile).Length == 0
+                ? new[] { path, deleteMarkerFile }
+                : new[] { deleteMarkerFile };
             foreach (var fileToDelete in filesToDelete)
             {
                 if (File.Exists(fileToDelete))
