@@ -8,5 +8,5 @@ internal static class Timestamp
     public static long ToDB(DateTimeOffset? value) => value?.ToUnixTimeMilliseconds() ?? 0;
 
     // Called when reading from the database:
-    public static DateTimeOffset? FromDB(long value) => value <= 0 ? default : DateTimeOffset.FromUnixTimeMilliseconds(value);
+    public static DateTimeOffset? FromDB(long value) => value <= 0 ? (DateTimeOffset?)null : DateTimeOffset.FromUnixTimeMilliseconds(value);
 }
