@@ -18,7 +18,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore
         public static DateTimeOffset? FromDB(long value)
         {
             var timestamp = value <= 0
-                ? default(DateTimeOffset)
+                ? (DateTimeOffset?)null
                 : DateTimeOffset.FromUnixTimeMilliseconds(value);
             return timestamp;
         }
