@@ -24,7 +24,7 @@ namespace Welnodor.WebPortalClient.Internal
 
         public int GetHashCode([DisallowNull] CaseOrder obj)
         {
-            return System.HashCode.Combine(obj.CaseInfo, obj.ProjectName, obj.DesignGuid, obj.ScanFilesHash, obj.DicomDataHash, obj.ProductModeName, obj.ProductModeData);
+            return System.HashCode.Combine(obj.CaseInfo, obj.ProjectName, obj.DesignGuid, obj.ScanFilesHash, obj.DicomDataHash, obj.ProductModeName, obj.ProductModeData?.Count ?? -1);
         }
 
         /// <summary>
