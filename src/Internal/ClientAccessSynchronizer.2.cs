@@ -256,6 +256,7 @@ namespace Welnodor.WebPortalClient.Internal
             {
                 // An abandoned mutex is still owned by this thread afterwards, so the legacy
                 // handle is awaited just as after a normal acquire.
+                waitHandleAcquired = true;
                 return WaitOneWithLegacyWaitHandle(token);
             }
             finally
