@@ -38,18 +38,19 @@ namespace Welnodor.WebPortalClient.Internal
                 {
                     if (_clientInstance == null)
                     {
-                        _clientInstance = new HttpClient(new HttpClientHandler()
+                        var client = new HttpClient(new HttpClientHandler()
                                              {
                                                  AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
                                              });
 
                         // NOTE: Don't come in the way of internal timeout mechanisms,
                         //       Use this only as last line of defense
-                        _clientInstance.Timeout = Timeout.InfiniteTimeSpan;
+                        client.Timeout = Timeout.InfiniteTimeSpan;
                         // The handler decompresses gzip and deflate responses, and these headers
                         // ask the server to send them in that form.
-                        _clientInstance.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("deflate"));
-                        _clientInstance.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
+                        client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("deflate"));
+                        client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
+                        Volatile.Write(ref _clientInstance, client);
                     }
 
                     return _clientInstance;
