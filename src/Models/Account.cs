@@ -295,7 +295,7 @@ namespace Welnodor.WebPortalClient.Models
             // cached in different repositories per operation (and destroyed after operation).
 
             // check if same account
-            return Id == acc.Id && IdentityProvider == acc.IdentityProvider;
+            return Id == acc.Id && UserId == acc.UserId && IdentityProvider == acc.IdentityProvider;
         }
     }
 }
