@@ -16,7 +16,7 @@ namespace Welnodor.WebPortalClient.Models
             ApplicationVersion = applicationVersion;
             ClientVersion = clientVersion;
             // An explicit install path is kept as passed. Otherwise the full path of the entry
-            // assembly's location is used.
+            // assembly's location (or of this assembly's, when there is no entry assembly) is used.
             InstallPath = installPath ?? GetInstallPath();
         }
 
@@ -29,7 +29,7 @@ namespace Welnodor.WebPortalClient.Models
 
         private static string GetInstallPath()
         {
-            return Path.GetFullPath(Assembly.GetEntryAssembly()?.Location);
+            return Path.GetFullPath((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
         }
     }
 }
