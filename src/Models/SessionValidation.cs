@@ -174,7 +174,9 @@ namespace Welnodor.WebPortalClient.Models
             ValidateAccessToken(session);
             ValidateSessionToken(session, keyProvider, sessionToken);
 
-            IsSubjectValid = !string.IsNullOrEmpty(sessionToken.Subject);
+            IsSubjectValid = !string.IsNullOrEmpty(sessionToken.Subject) &&
+                             (session.AccessTokenFormat != TokenFormat.Jwt ||
+                              Session.TryDecodeJwtToken(session.AccessToken, out var accessToken) && accessToken.Subject == sessionToken.Subject);
             IsRefreshTokenValid = EnsureUuid(GetClaimValueOrDefault(sessionToken.Claims, "ref_tkn"), session.RefreshToken);
             IsSessionIdValid = EnsureUuid(GetClaimValueOrDefault(sessionToken.Claims, "sid"), session.SessionUuid);
         }
