@@ -93,7 +93,7 @@ namespace Welnodor.WebPortalClient.Services.UI
                 cancellationToken.Register(() =>
                 {
                     dialogTaskCompletionSource.TrySetCanceled();
-                    window.Close();
+                    window.Dispatcher.InvokeAsync(() => window.Close());
                 });
 
                 // Any close completes the dialog with whatever key is selected, possibly null. The
