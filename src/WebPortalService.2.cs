@@ -169,7 +169,7 @@ namespace Welnodor.WebPortalClient
                     }
 
                     //otherwise last account
-                    return LastUserNames.FirstOrDefault();
+                    return LastUserNames.LastOrDefault();
                 }
                 catch (Exception ex)
                 {
