@@ -1373,6 +1373,7 @@ namespace Welnodor.WebPortalClient
                 return false;
             }
 
+            bool lockTaken = false;
             try
             {
                 // With SkipLock the caller is responsible for serialization; no wait and no
@@ -1384,6 +1385,7 @@ namespace Welnodor.WebPortalClient
                         // Cancellation or a disposed semaphore ends the attempt with false instead
                         // of an exception.
                         await _userLoginLock.WaitAsync(cancellationToken);
+                        lockTaken = true;
                     }
                     catch (Exception)
                     {
@@ -1440,7 +1442,7 @@ namespace Welnodor.WebPortalClient
             }
             finally
             {
-                if (!loginOptions.SkipLock)
+                if (!loginOptions.SkipLock && lockTaken)
                 {
                     try
                     {
