@@ -301,8 +301,12 @@ internal static class SQLiteDatabase
         try
         {
             // The database is deleted before the marker. If deleting the database fails, the
-            // marker is kept for the next startup.
-            var filesToDelete = new[] { path, deleteFilePath };
+            // marker is kept for the next startup. An empty file is a marker and the database at
+            // path is still the old one. A non-empty file is the renamed old database, so the file
+            // at path is new and is kept.
+            var filesToDelete = new FileInfo(deleteFilePath).Length == 0
+                ? new[] { path, deleteFilePath }
+                : new[] { deleteFilePath };
             foreach (var fileToDelete in filesToDelete)
             {
                 if (!File.Exists(fileToDelete))
