@@ -178,6 +178,7 @@ namespace Welnodor.WebPortalClient.Internal
             catch (AbandonedMutexException)
             {
                 // Note that AbandonedMutexException is only thrown if the mutex was acquired. Before that it is thrown if a timeout message is passed to the WaitOne function. In this case we do not pass a timeout.
+                mutexAcquired = true;
                 return WaitOneWithLegacyWaitHandle(token);
             }
             finally
