@@ -30,12 +30,13 @@ namespace Welnodor.WebPortalClient.Internal
                         // The client-level timeout is disabled, so callers must bound each request
                         // with their own cancellation. The handler decompresses gzip and deflate
                         // responses.
-                        _clientInstance = 
+                        var client = 
                             new HttpClient(new HttpClientHandler()
                                 { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate }
                             ) { Timeout = Timeout.InfiniteTimeSpan };
-                        _clientInstance.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("deflate"));
-                        _clientInstance.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
+                        client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("deflate"));
+                        client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
+                        Volatile.Write(ref _clientInstance, client);
                     }
 
                     return _clientInstance;
