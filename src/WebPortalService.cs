@@ -383,9 +383,9 @@ namespace Welnodor.WebPortalClient
                         return account.UserId;
                     }
 
-                    // Without an active account, the first entry of LastUserNames is used, that
-                    // is, the account with the oldest or no recorded login.
-                    return LastUserNames.FirstOrDefault();
+                    // Without an active account, the last entry of LastUserNames is used, that
+                    // is, the account with the most recent login.
+                    return LastUserNames.LastOrDefault();
                 }
                 catch (Exception ex)
                 {
