@@ -149,4 +149,21 @@ public class DataStoreTests
             Assert.Equal("user-2", Assert.Single(provider.AccountRepository.GetAll()).UserId);
         }
     }
+
+    [Fact]
+    public async Task An_empty_delete_marker_removes_the_store_at_start_and_a_renamed_old_store_leaves_the_new_one()
+    {
+        using var store = new TestStore();
+        var marker = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(store.Path), ".delete");
+        foreach (var (markerContent, accountsLeft) in new[] { (Array.Empty<byte>(), 0), (new byte[] { 1, 2, 3 }, 1) })
+        {
+            using (var provider = await store.OpenAsync())
+                provider.AccountRepository.AddOrUpdate(new Account("user-1", "welnodor", true));
+            File.WriteAllBytes(marker, markerContent);
+
+            using (var provider = await store.OpenAsync())
+                Assert.Equal(accountsLeft, provider.AccountRepository.GetAll().Count());
+            Assert.False(File.Exists(marker));
+        }
+    }
 }
