@@ -82,7 +82,7 @@ namespace Welnodor.WebPortalClient
             }
 
             long operationId = Interlocked.Increment(ref _commandOperationId);
-            TResult resultCommand = default;
+            TResult finalResult = default;
             // GetOrAdd returns the existing operation when an equal command is pending. An id
             // other than the one just drawn marks this caller as a joiner that must not enqueue
             // again.
@@ -111,14 +111,14 @@ namespace Welnodor.WebPortalClient
 
             try
             {
-                resultCommand = await commandOperation.Await(token) as TResult;
+                finalResult = await commandOperation.Await(token) as TResult;
 
                 if (isConsolidatedCommand)
                 {
                     // Joiners get a copy, so setting IsConsolidated does not change the result the
                     // originator and other joiners see.
-                    resultCommand = resultCommand.Copy() as TResult;
-                    resultCommand.IsConsolidated = isConsolidatedCommand;
+                    finalResult = finalResult.Copy() as TResult;
+                    finalResult.IsConsolidated = isConsolidatedCommand;
                 }
             }
             catch (TaskCanceledException ex)
@@ -151,7 +151,7 @@ namespace Welnodor.WebPortalClient
                 }
             }
 
-            return resultCommand;
+            return finalResult;
         }
 
         public void Dispose()

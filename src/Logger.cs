@@ -67,9 +67,9 @@ namespace Welnodor.WebPortalClient
 
             // Layout "<utc time> <LEVEL> WebPortalClient: <message>". For example, Warn gives the
             // level text "WARN".
-            var sb = $"{utcTime} {logLevel} WebPortalClient: {message}";
+            var formattedMessage = $"{utcTime} {logLevel} WebPortalClient: {message}";
 
-            WriteCore(priority, sb);
+            WriteCore(priority, formattedMessage);
         }
 
         private static int ToFlag(Priority priority)

@@ -1954,8 +1954,8 @@ namespace Welnodor.WebPortalClient
                     string applicationName = _client.WebPortalConfig.ApplicationName;
                     // GetEntryAssembly is null when the process was not started from a managed
                     // executable; the calling assembly is then used for the name in the QR code.
-                    Assembly excutingApp = Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly();
-                    string executableShort = excutingApp.GetName().Name + " " + excutingApp.GetName().Version?.ToString();
+                    Assembly executableAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly();
+                    string executableShort = executableAssembly.GetName().Name + " " + executableAssembly.GetName().Version?.ToString();
 
 
                     // At most one message is shown, and "session not found" wins over "session

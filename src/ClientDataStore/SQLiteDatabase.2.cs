@@ -129,13 +129,13 @@ internal static class SQLiteDatabase
     }
 
     /// <summary>
-    /// This never returns normally. When the integrity check passes, the exception built by ex is
+    /// This never returns normally. When the integrity check passes, the exception built by exceptionFactory is
     /// thrown. When it fails, DataStoreCorruptException is thrown instead.
     /// </summary>
-    public static void EnsureIntegrityCheckOrRethrow(SQLiteConnection connection, ILogger logger, Func<Exception> ex)
+    public static void EnsureIntegrityCheckOrRethrow(SQLiteConnection connection, ILogger logger, Func<Exception> exceptionFactory)
     {
         EnsureIntegrityCheck(connection, logger);
-        throw ex();
+        throw exceptionFactory();
     }
 
     /// <summary>

@@ -77,12 +77,12 @@ internal static class SQLiteDatabase
 
     /// <summary>
     /// Never returns normally. Either the integrity check throws DataStoreCorruptException, or the
-    /// exception built by ex is thrown.
+    /// exception built by exceptionFactory is thrown.
     /// </summary>
-    public static void EnsureIntegrityCheckOrRethrow(SQLiteConnection connection, ILogger logger, Func<Exception> ex)
+    public static void EnsureIntegrityCheckOrRethrow(SQLiteConnection connection, ILogger logger, Func<Exception> exceptionFactory)
     {
         EnsureIntegrityCheck(connection, logger);
-        throw ex();
+        throw exceptionFactory();
     }
 
     public static void EnsureIntegrityCheck(SQLiteConnection connection, ILogger logger)

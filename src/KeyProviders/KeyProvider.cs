@@ -99,12 +99,12 @@ namespace Welnodor.WebPortalClient.KeyProviders
                 using (var x509Certificate2 = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(text.Replace("\n", string.Empty).Replace("\r", string.Empty))))
                 {
                     var publicKey = x509Certificate2.GetPublicKey();
-                    var rsaSecurityKey = RSA.Create();
-                    rsaSecurityKey.ImportRSAPublicKey(publicKey, out _);
+                    var rsa = RSA.Create();
+                    rsa.ImportRSAPublicKey(publicKey, out _);
                     // NotBefore and NotAfter come back as local time and are stored as UTC.
                     this.ValidFrom = x509Certificate2.NotBefore.ToUniversalTime();
                     this.ValidUntil = x509Certificate2.NotAfter.ToUniversalTime();
-                    this.SecurityKey = new RsaSecurityKey(rsaSecurityKey);
+                    this.SecurityKey = new RsaSecurityKey(rsa);
                     valid = true;
                 }
             }

@@ -39,8 +39,8 @@ namespace Welnodor.WebPortalClient.Models
             var linksAsString = ToSortedJsonString(links);
             var data = Encoding.UTF8.GetBytes(linksAsString);
 
-            var signing = new SignedDataValidation(keyProvider, SignedDataValidation.DefaultAlgorithms);
-            Succeeded = signing.Verify(data, signature);
+            var validation = new SignedDataValidation(keyProvider, SignedDataValidation.DefaultAlgorithms);
+            Succeeded = validation.Verify(data, signature);
         }
 
 

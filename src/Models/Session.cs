@@ -228,8 +228,8 @@ namespace Welnodor.WebPortalClient.Models
                 return true;
             }
 
-            var session = new SessionValidation(this, _keyProvider);
-            return session.IsSessionExpired(DateTimeOffset.UtcNow);
+            var validation = new SessionValidation(this, _keyProvider);
+            return validation.IsSessionExpired(DateTimeOffset.UtcNow);
         }
 
         /// <summary>
@@ -242,8 +242,8 @@ namespace Welnodor.WebPortalClient.Models
                 return DateTimeOffset.MinValue;
             }
 
-            var session = new SessionValidation(this, _keyProvider);
-            return session.SessionTokenExpirationTime;
+            var validation = new SessionValidation(this, _keyProvider);
+            return validation.SessionTokenExpirationTime;
         }
 
         public bool IsValid()
@@ -253,8 +253,8 @@ namespace Welnodor.WebPortalClient.Models
                 return false;
             }
 
-            var isValid = new SessionValidation(this, _keyProvider);
-            return isValid.Succeeded;
+            var validation = new SessionValidation(this, _keyProvider);
+            return validation.Succeeded;
         }
 
         /// <summary>
@@ -263,8 +263,8 @@ namespace Welnodor.WebPortalClient.Models
         /// </summary>
         public void EnsureValid()
         {
-            var isValid = new SessionValidation(this, _keyProvider);
-            isValid.EnsureSucceeded();
+            var validation = new SessionValidation(this, _keyProvider);
+            validation.EnsureSucceeded();
         }
 
         /// <summary>
@@ -277,14 +277,14 @@ namespace Welnodor.WebPortalClient.Models
                 return true;
             }
 
-            var session = new SessionValidation(this, _keyProvider);
+            var validation = new SessionValidation(this, _keyProvider);
 
-            if (!session.Succeeded)
+            if (!validation.Succeeded)
             {
                 return true;
             }
 
-            return session.IsAccessTokenExpired(DateTimeOffset.UtcNow);
+            return validation.IsAccessTokenExpired(DateTimeOffset.UtcNow);
         }
 
         /// <summary>

@@ -177,8 +177,8 @@ namespace Welnodor.WebPortalClient.Models
             IsSubjectValid = !string.IsNullOrEmpty(sessionToken.Subject) &&
                              (session.AccessTokenFormat != TokenFormat.Jwt ||
                               Session.TryDecodeJwtToken(session.AccessToken, out var accessToken) && accessToken.Subject == sessionToken.Subject);
-            IsRefreshTokenValid = EnsureUuid(GetClaimValueOrDefault(sessionToken.Claims, "ref_tkn"), session.RefreshToken);
-            IsSessionIdValid = EnsureUuid(GetClaimValueOrDefault(sessionToken.Claims, "sid"), session.SessionUuid);
+            IsRefreshTokenValid = IsValidUuid(GetClaimValueOrDefault(sessionToken.Claims, "ref_tkn"), session.RefreshToken);
+            IsSessionIdValid = IsValidUuid(GetClaimValueOrDefault(sessionToken.Claims, "sid"), session.SessionUuid);
         }
 
         private string GetClaimValueOrDefault(IEnumerable<Claim> claims, string type, string @default = "")
@@ -196,7 +196,7 @@ namespace Welnodor.WebPortalClient.Models
         /// <summary>
         /// An empty, unparsable or all-zero value fails. A null comparand checks the format only.
         /// </summary>
-        private bool EnsureUuid(string value, string comparand = null)
+        private bool IsValidUuid(string value, string comparand = null)
         {
             if (string.IsNullOrEmpty(value)) {
                 return false;

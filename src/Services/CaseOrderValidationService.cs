@@ -150,12 +150,12 @@ namespace Welnodor.WebPortalClient.Services
             try
             {
                 // Only CaseOrderBehavior is passed on to the case order service.
-                var context1 = new CaseOrderContext { CaseOrderBehavior = context.CaseOrderBehavior };
+                var caseOrderContext = new CaseOrderContext { CaseOrderBehavior = context.CaseOrderBehavior };
 
                 // If cancellationToken is canceled before OpenCaseAsync finishes, this
                 // continuation does not run, so the status stays Pending until the timeout check
                 // marks it Timeout.
-                caseOrderService.OpenCaseAsync(caseOrder, context1, cancellationToken)
+                caseOrderService.OpenCaseAsync(caseOrder, caseOrderContext, cancellationToken)
                     .ContinueWith(task => OnHandleOpenCaseResult(task, openCaseOrderData), cancellationToken)
                     .ConfigureAwait(false); // We need to continue the task in our OnOpenCaseResult, because the result handler of the UI library may be blocking while waiting.
 

@@ -162,21 +162,21 @@ namespace Welnodor.WebPortalClient.Services
                     return;
                 }
 
-                var sessionRefreshHandled = await _sessionService.RefreshSessionAsync(session.Id, cancellationToken);
-                if(sessionRefreshHandled.IsCancelled)
+                var refreshResult = await _sessionService.RefreshSessionAsync(session.Id, cancellationToken);
+                if(refreshResult.IsCancelled)
                 {
                     // A cancelled refresh raises no event and skips the login suggestion.
                     return;
                 }
 
-                if(sessionRefreshHandled.SessionTerminationRequested || sessionRefreshHandled.SessionTerminationInProgress)
+                if(refreshResult.SessionTerminationRequested || refreshResult.SessionTerminationInProgress)
                 {
-                    _logger.Warn($"Session termination detected during evaluation (AccountId={session.AccountId}, UserId={userIdHash}, SessionId={session.Id}, SessionUUID={session.SessionUuid}, IsTerminationAlreadyInProgress={sessionRefreshHandled.SessionTerminationInProgress}, TerminationMessage={sessionRefreshHandled.SessionTerminationMessage ?? ""})");
-                    ErrorReporting.AddSessionEvent($"WebPortalClient.SessionEvaluationTask.EvaluateSessionAsync SessionTerminationDetected(AccountId={session.AccountId}, UserId={userIdHash}, SessionId={session.Id}, SessionUUID={session.SessionUuid}, IsTerminationAlreadyInProgress={sessionRefreshHandled.SessionTerminationInProgress}, TerminationMessage={sessionRefreshHandled.SessionTerminationMessage ?? ""})");
+                    _logger.Warn($"Session termination detected during evaluation (AccountId={session.AccountId}, UserId={userIdHash}, SessionId={session.Id}, SessionUUID={session.SessionUuid}, IsTerminationAlreadyInProgress={refreshResult.SessionTerminationInProgress}, TerminationMessage={refreshResult.SessionTerminationMessage ?? ""})");
+                    ErrorReporting.AddSessionEvent($"WebPortalClient.SessionEvaluationTask.EvaluateSessionAsync SessionTerminationDetected(AccountId={session.AccountId}, UserId={userIdHash}, SessionId={session.Id}, SessionUUID={session.SessionUuid}, IsTerminationAlreadyInProgress={refreshResult.SessionTerminationInProgress}, TerminationMessage={refreshResult.SessionTerminationMessage ?? ""})");
                     return;
                 }
 
-                if(sessionRefreshHandled.SessionExpired)
+                if(refreshResult.SessionExpired)
                 {
                     _logger.Warn($"Expired session detected during evaluation (AccountId={session.AccountId}, UserId={userIdHash}, SessionId={session.Id}, SessionUUID={session.SessionUuid})");
                     ErrorReporting.AddSessionEvent($"WebPortalClient.SessionEvaluationTask.EvaluateSessionAsync ExpiredSessionDetected(AccountId={session.AccountId}, UserId={userIdHash}, SessionId={session.Id}, SessionUUID={session.SessionUuid})");
@@ -184,10 +184,10 @@ namespace Welnodor.WebPortalClient.Services
                 }
 
                 // Neither event fires when the result says no refresh was required.
-                if (sessionRefreshHandled.RefreshRequired && sessionRefreshHandled.IsSuccess())
+                if (refreshResult.RefreshRequired && refreshResult.IsSuccess())
                     TokenRefreshSucceeded?.Invoke(this, new TokenRefreshSucceededEventArgs(session.AccountId, session.Id));
-                else if (sessionRefreshHandled.RefreshRequired && !sessionRefreshHandled.IsSuccess())
-                    TokenRefreshFailed?.Invoke(this, new TokenRefreshFailedEventArgs(session.AccountId, session.Id, sessionRefreshHandled.TokenRefreshRequestSucceeded, sessionRefreshHandled.TokenValidationSucceeded));
+                else if (refreshResult.RefreshRequired && !refreshResult.IsSuccess())
+                    TokenRefreshFailed?.Invoke(this, new TokenRefreshFailedEventArgs(session.AccountId, session.Id, refreshResult.TokenRefreshRequestSucceeded, refreshResult.TokenValidationSucceeded));
 
                 // Reached after every completed evaluation, whatever the refresh outcome; the
                 // method itself decides whether a suggestion is due.

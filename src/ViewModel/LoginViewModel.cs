@@ -365,7 +365,7 @@ namespace Welnodor.WebPortalClient.ViewModel
 				$"appInfo={Uri.EscapeDataString(appInfoData)}",
 				$"apiVersion={WebPortalClient.ApiVersion}",
 				$"clientTrackingId={Uri.EscapeDataString(_client.ClientTrackingId.ToString())}"
-			}.Concat(queryParametersDictionary.Select(tuple => $"{tuple.Key}={Uri.EscapeDataString(tuple.Value)}")).ToArray();
+			}.Concat(queryParametersDictionary.Select(parameter => $"{parameter.Key}={Uri.EscapeDataString(parameter.Value)}")).ToArray();
 
 			var uri = new Uri(ClientConfig.WebPortalBaseUri, $"?{string.Join("&", queryParameters)}");
 			return uri;
@@ -408,9 +408,9 @@ namespace Welnodor.WebPortalClient.ViewModel
 
 		static string TryTranslate ( string key, string fallback )
 			{
-			string test = string.Empty;
-			return ConfigBase.Translation.TryTranslate(key, ref test)
-				? test
+			string translation = string.Empty;
+			return ConfigBase.Translation.TryTranslate(key, ref translation)
+				? translation
 				: fallback;
 			}
 
@@ -420,12 +420,12 @@ namespace Welnodor.WebPortalClient.ViewModel
 		/// </summary>
 		static string TryTranslateAndFormat ( string key, object arg, string fallback )
 			{
-			string test = string.Empty;
-			if (ConfigBase.Translation.TryTranslate(key, ref test))
+			string translation = string.Empty;
+			if (ConfigBase.Translation.TryTranslate(key, ref translation))
 				{
 				try
 					{
-					return string.Format(test, arg);
+					return string.Format(translation, arg);
 					}
 				catch
 					{

@@ -156,9 +156,9 @@ namespace Welnodor.WebPortalClient.ViewModel
                     this.IsFetchingLicenseKeysInProgress = true;
                     licenseKeys = await this._licenseService.FetchLicenseKeysAsync(this._account, this._licenseContext, cancellationToken);
                 }
-                foreach (LicenseKey message in licenseKeys)
+                foreach (LicenseKey licenseKey in licenseKeys)
                 {
-                    this.LicenseKeys.Add(new LicenseKeyViewModel(message));
+                    this.LicenseKeys.Add(new LicenseKeyViewModel(licenseKey));
                 }
                 // The active key is matched by its Key string. If that key is not in the list, the
                 // selection stays null.

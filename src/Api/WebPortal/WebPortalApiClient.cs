@@ -117,7 +117,7 @@ sealed class WebPortalApiClient
         }
 
         // This call does not retry on 404 or 429, only on server errors.
-        var defaultRetryStatusCodes = new HttpStatusCode[]
+        var retryStatusCodes = new HttpStatusCode[]
         {
             HttpStatusCode.InternalServerError,
             HttpStatusCode.ServiceUnavailable
@@ -140,7 +140,7 @@ sealed class WebPortalApiClient
             cancellationToken,
             requestTimeout,
             jwtAccessToken: context?.AccessToken,
-            retryStatusCodes: defaultRetryStatusCodes,
+            retryStatusCodes: retryStatusCodes,
             customHeaders: customHeaders
             );
     }

@@ -21,7 +21,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
             logger.Trace($"{nameof(DeleteLicenseKey)} (Id = {id})");
 
             // Stays 0 when the error path below returns without throwing.
-            int aff = 0;
+            int rowsAffected = 0;
 
             try
             {
@@ -31,7 +31,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
                     // go by cascade when foreign keys are enforced.
                     command.CommandText = $"DELETE FROM {SQLiteSchema.LicenseKeys.TableName} WHERE {SQLiteSchema.LicenseKeys.Id} = $id;";
                     command.Parameters.AddWithValue("$id", id);
-                    aff = command.ExecuteNonQuery();
+                    rowsAffected = command.ExecuteNonQuery();
                 }
             }
             catch (SQLiteException ex)
@@ -42,7 +42,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
             }
 
             // 1 when the row existed and was removed, 0 for an unknown Id or a swallowed error.
-            return aff;
+            return rowsAffected;
         }
     }
 }

@@ -38,11 +38,11 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
 						{
 							// When the mapper returns null, the row is dropped and the list
 							// continues, so the result can be shorter than the table.
-							LicenseKeyEntity aggregatedLicenseKeyEntity = GetLicenseKey.CreateEntityFromReader(reader, logger);
+							LicenseKeyEntity licenseKeyEntity = GetLicenseKey.CreateEntityFromReader(reader, logger);
 							
-							if (aggregatedLicenseKeyEntity != null)
+							if (licenseKeyEntity != null)
 							{
-								result.Add(aggregatedLicenseKeyEntity);
+								result.Add(licenseKeyEntity);
 							}
 						}
 

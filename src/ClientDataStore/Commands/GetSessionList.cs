@@ -38,10 +38,10 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
 						{
 							// A null result skips only this row. A decryption or JSON failure on
 							// any row aborts the whole list with an exception.
-							SessionEntity aggregatedSessionEntity = GetSession.CreateEntityFromReader(reader, logger);
-							if (aggregatedSessionEntity != null)
+							SessionEntity sessionEntity = GetSession.CreateEntityFromReader(reader, logger);
+							if (sessionEntity != null)
 							{
-								result.Add(aggregatedSessionEntity);
+								result.Add(sessionEntity);
 							}
 						}
 
@@ -98,10 +98,10 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
 						{
 							// Same skip rule as the unfiltered list: rows with an unparsable
 							// version are left out.
-							SessionEntity aggregatedSessionEntity = GetSession.CreateEntityFromReader(reader, logger);
-							if (aggregatedSessionEntity != null)
+							SessionEntity sessionEntity = GetSession.CreateEntityFromReader(reader, logger);
+							if (sessionEntity != null)
 							{
-								result.Add(aggregatedSessionEntity);
+								result.Add(sessionEntity);
 							}
 						}
 

@@ -186,11 +186,11 @@ namespace Welnodor.WebPortalClient.Api.WebPortal.Messages
 
 		{
 
-			var req = JsonConvert.SerializeObject(message);
+			var json = JsonConvert.SerializeObject(message);
 
 
 
-			var plaintextForCompression = System.Text.Encoding.UTF8.GetBytes(req);
+			var plaintextForCompression = System.Text.Encoding.UTF8.GetBytes(json);
 
 			var plaintext = DentalConfig.Compression.Compressor.CompressBytes(plaintextForCompression);
 
