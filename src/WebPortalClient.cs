@@ -374,16 +374,16 @@ namespace Welnodor.WebPortalClient
 
 			try
 			{
-				ErrorReporting.AddSessionEvent((string)$"WebPortalClient.Initializing(X-Client-ID={ClientTrackingId})");
+				ErrorReporting.AddSessionEvent($"WebPortalClient.Initializing(X-Client-ID={ClientTrackingId})");
 				bool isInitialized = await _apiDiscoveryService.UpdateApiResourcesAsync();
 				// A failed discovery leaves _isInitialized false, so a later call to
 				// InitializeAsync or StartAsync tries again. An exception is logged and rethrown.
 				_isInitialized = isInitialized;
 
 				if (_isInitialized)
-					ErrorReporting.AddSessionEvent((string)$"WebPortalClient.Initialized(X-Client-ID={ClientTrackingId})");
+					ErrorReporting.AddSessionEvent($"WebPortalClient.Initialized(X-Client-ID={ClientTrackingId})");
 				else
-					ErrorReporting.AddSessionEvent((string)$"WebPortalClient.InitializationFailed(X-Client-ID={ClientTrackingId})");
+					ErrorReporting.AddSessionEvent($"WebPortalClient.InitializationFailed(X-Client-ID={ClientTrackingId})");
 
 				return _isInitialized;
 			}
@@ -391,7 +391,7 @@ namespace Welnodor.WebPortalClient
 			{
 				_logger.Error($"Error occurred during initialization of my.welnodor client. {ex}");
 				WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorWPCInit");
-				ErrorReporting.AddSessionEvent((string)$"WebPortalClient.InitializationFailedWithException(X-Client-ID={ClientTrackingId})");
+				ErrorReporting.AddSessionEvent($"WebPortalClient.InitializationFailedWithException(X-Client-ID={ClientTrackingId})");
 				throw;
 			}
 		}
@@ -412,7 +412,7 @@ namespace Welnodor.WebPortalClient
 				if (!_isInitialized)
 					await InitializeAsync();
 
-				ErrorReporting.AddSessionEvent((string)$"WebPortalClient.Starting(X-Client-ID={ClientTrackingId})");
+				ErrorReporting.AddSessionEvent($"WebPortalClient.Starting(X-Client-ID={ClientTrackingId})");
 
 				var activeAccount = GetActiveAccount(true);
 				if (activeAccount?.IsLoggedIn() == true)
@@ -433,10 +433,10 @@ namespace Welnodor.WebPortalClient
 					// Falls back to the last login time and then to DateTimeOffset.MinValue, which
 					// is logged as "0001-01-01 00:00:00.000".
 					var lastRefresh = activeAccount.Session!.LastRefresh ?? activeAccount.LastLogin ?? DateTimeOffset.MinValue;
-					ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.Started(X-Client-ID={ClientTrackingId}, AccountId={activeAccount.Id}, UserId={activeAccount.UserIdHash}, SessionUUID={activeAccount.SessionUuid}, RefreshTokenValid={!isRefreshTokenInvalid}, LastRefresh={lastRefresh.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)})");
+					ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.Started(X-Client-ID={ClientTrackingId}, AccountId={activeAccount.Id}, UserId={activeAccount.UserIdHash}, SessionUUID={activeAccount.SessionUuid}, RefreshTokenValid={!isRefreshTokenInvalid}, LastRefresh={lastRefresh.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)})");
 				}
 				else
-					ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.Started(X-Client-ID={ClientTrackingId})");
+					ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.Started(X-Client-ID={ClientTrackingId})");
 
 				_isStarted = true;
 			}
@@ -444,7 +444,7 @@ namespace Welnodor.WebPortalClient
 			{
 				_logger.Error($"Error occurred during start of web portal client. {ex}");
 				WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorWPCStart");
-				ErrorReporting.AddSessionEvent((string)$"WebPortalClient.StartFailed(X-Client-ID={ClientTrackingId})");
+				ErrorReporting.AddSessionEvent($"WebPortalClient.StartFailed(X-Client-ID={ClientTrackingId})");
 				_isStarted = false;
 				RaiseClientError(true, "Error occurred during start of web portal client.", ex, "WebPortalClient.Start");
 			}
@@ -807,7 +807,7 @@ namespace Welnodor.WebPortalClient
 
 		private async void OnAccountLoggedIn(object? sender, AccountLoggedInEventArgs e)
 		{
-			ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.AccountLoggedIn(AccountId={e.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(e.UserId)}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid})");
+			ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.AccountLoggedIn(AccountId={e.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(e.UserId)}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid})");
 
 			// Only logins announced by other client instances clear the remembered last logged-out
 			// active account.
@@ -831,7 +831,7 @@ namespace Welnodor.WebPortalClient
 
 		private async void OnAccountLoggedOut(object? sender, AccountLoggedOutEventArgs e)
 		{
-			ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.AccountLoggedOut(AccountId={e.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(e.UserId)}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid}, WasActiveAccount={e.WasActiveAccount})");
+			ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.AccountLoggedOut(AccountId={e.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(e.UserId)}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid}, WasActiveAccount={e.WasActiveAccount})");
 
 			// A logout from another instance means this instance must push app info again at the
 			// next start. If that account was the active one, it is remembered as the last
@@ -850,7 +850,7 @@ namespace Welnodor.WebPortalClient
 
 			var userIdHash = WebPortalStatistics.HashUserIdForStatistics(e.UserId);
 
-			ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.AccountLoggedOut(AccountId={e.AccountId}, UserId={userIdHash}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid}, WasActiveAccount={e.WasActiveAccount})");
+			ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.AccountLoggedOut(AccountId={e.AccountId}, UserId={userIdHash}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid}, WasActiveAccount={e.WasActiveAccount})");
 			AccountLoggedOut?.Invoke(this, e);
 
 			await _sessionService.ScheduleSessionEvaluationAsync(TimeSpan.FromSeconds(_config.SessionTimerDueTimeAfterAccountLoginStateChanged));
@@ -878,7 +878,7 @@ namespace Welnodor.WebPortalClient
 
 		private void OnAccountLoginFailed(object? sender, AccountLoginFailedEventArgs e)
 		{
-			ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.AccountLoginFailed(UserId={WebPortalStatistics.HashUserIdForStatistics(e.UserId)}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid})");
+			ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.AccountLoginFailed(UserId={WebPortalStatistics.HashUserIdForStatistics(e.UserId)}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid})");
 			AccountLoginFailed?.Invoke(this, e);
 		}
 
@@ -896,7 +896,7 @@ namespace Welnodor.WebPortalClient
 				WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ActiveUser_" + userIdHash);
 				var isRefreshTokenInvalid = account.Session!.IsRefreshTokenInvalid ?? false;
 				var lastRefresh = account.Session!.LastRefresh ?? account.LastLogin ?? DateTimeOffset.MinValue;
-				ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.ActiveAccountChanged(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, RefreshTokenValid={!isRefreshTokenInvalid}, LastRefresh={lastRefresh.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)})");
+				ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.ActiveAccountChanged(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}, RefreshTokenValid={!isRefreshTokenInvalid}, LastRefresh={lastRefresh.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)})");
 			}
 
 			ActiveAccountChanged?.Invoke(this, e);
@@ -907,7 +907,7 @@ namespace Welnodor.WebPortalClient
 			var userIdHash = WebPortalStatistics.HashUserIdForStatistics(e.UserId);
 			WebPortalStatistics.StatisticsLogUsage("WebPortalClient.LoginSuggested");
 			WebPortalStatistics.StatisticsLogUsage("WebPortalClient.LoginSuggested_" + userIdHash);
-			ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.AccountLoginSuggested(AccountId={e.AccountId}, UserId={userIdHash}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid}, SessionExpirationDate={e.SessionExpirationDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)})");
+			ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.AccountLoginSuggested(AccountId={e.AccountId}, UserId={userIdHash}, IdentityProvider={e.IdentityProvider}, SessionUUID={e.SessionUuid}, SessionExpirationDate={e.SessionExpirationDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)})");
 			AccountLoginSuggested?.Invoke(this, e);
 		}
 
@@ -938,7 +938,7 @@ namespace Welnodor.WebPortalClient
 				var sessionType = account.SessionType;
 				var isActiveAccount = account.IsActive;
 				var userIdHash = account.UserIdHash;
-				ErrorReporting.AddSessionEvent((string)$"{nameof(WebPortalClient)}.SessionExpired(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={sessionUuid}, WasActiveAccount={isActiveAccount})");
+				ErrorReporting.AddSessionEvent($"{nameof(WebPortalClient)}.SessionExpired(AccountId={account.Id}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={sessionUuid}, WasActiveAccount={isActiveAccount})");
 
 				account.RemoveSession(e.SessionId);
 				_repositoryProvider.SessionRepository.Delete(e.SessionId);

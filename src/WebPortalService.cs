@@ -993,7 +993,7 @@ namespace Welnodor.WebPortalClient
                 // returns false.
                 var queryParams = new List<string>
                 {
-                    $"reason={System.Uri.EscapeDataString(reason.ToString())}",
+                    $"reason={System.Uri.EscapeDataString(reason)}",
                     $"username={System.Uri.EscapeDataString(account.UserId)}",
                     $"identityProvider={System.Uri.EscapeDataString(account.IdentityProvider)}",
                     $"sessionUuid={System.Uri.EscapeDataString(account.SessionUuid)}",

@@ -6,7 +6,7 @@ internal static class LoggerExtensions
     public static bool CanLogSensitiveData(this ILogger self, IWebPortalConfig config)
     {
         // A null config gives no flags, so sensitive data is never logged without a configuration.
-        var flags = (WebPortalClientFlags)(config?.WebPortalClientFlags ?? 0);
+        var flags = config?.WebPortalClientFlags ?? WebPortalClientFlags.None;
         // Requires both Trace level and the TraceSensitiveData flag. Either one alone is not
         // enough.
         return self.IsPriorityEnabled(Priority.Trace) && flags.HasFlag(WebPortalClientFlags.TraceSensitiveData);

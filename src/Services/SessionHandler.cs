@@ -107,7 +107,7 @@ namespace Welnodor.WebPortalClient.Services
         {
             // The check is on the exact type, so a subclass of RefreshSessionCommand is rejected
             // with NotSupportedException.
-            if (command.GetType() == typeof(RefreshSessionCommand)) return await (this as ICommandHandler<RefreshSessionCommand, RefreshSessionResult>).HandleAsync((RefreshSessionCommand)command, cancellationToken);
+            if (command.GetType() == typeof(RefreshSessionCommand)) return await HandleAsync((RefreshSessionCommand)command, cancellationToken);
             throw new NotSupportedException($"The '{command.GetType().Name}' command can't be handled by '{nameof(SessionHandler)}'");
         }
 
