@@ -140,8 +140,7 @@ namespace Welnodor.WebPortalClient
 				_accessSynchronizer = new ClientAccessSynchronizer(_config.AccessSynchronizerLegacyWaitHandleTimeout);
 				_commandDispatcher = new CommandDispatcher(_config.CommandQueueDisposalTimeout);
 
-				IDialogService dialogService = new DialogService();
-				_dialogService = dialogService;
+				_dialogService = new DialogService();
 				IEmbeddedBrowserService embeddedBrowserService = new WebView2EmbeddedBrowserService(_logger, _config);
 				_embeddedBrowserService = embeddedBrowserService;
 
@@ -211,8 +210,7 @@ namespace Welnodor.WebPortalClient
 
 				_trustedTimeService = new TrustedTimeService(_licenseServerApiClient);
 
-				ISystemTimeEvaluationService systemTimeEvaluationService  = new SystemTimeEvaluationService(new SystemTimeEvaluation(_trustedTimeService.GetServerTimeAsync));
-				_systemTimeEvaluationService = systemTimeEvaluationService;
+				_systemTimeEvaluationService = new SystemTimeEvaluationService(new SystemTimeEvaluation(_trustedTimeService.GetServerTimeAsync));
 
 				// When the module is disabled, _licenseService, _caseOrderService and
 				// _caseOrderValidationService stay null. The LicenseService property then returns
@@ -375,10 +373,9 @@ namespace Welnodor.WebPortalClient
 			try
 			{
 				ErrorReporting.AddSessionEvent($"WebPortalClient.Initializing(X-Client-ID={ClientTrackingId})");
-				bool isInitialized = await _apiDiscoveryService.UpdateApiResourcesAsync();
 				// A failed discovery leaves _isInitialized false, so a later call to
 				// InitializeAsync or StartAsync tries again. An exception is logged and rethrown.
-				_isInitialized = isInitialized;
+				_isInitialized = await _apiDiscoveryService.UpdateApiResourcesAsync();
 
 				if (_isInitialized)
 					ErrorReporting.AddSessionEvent($"WebPortalClient.Initialized(X-Client-ID={ClientTrackingId})");
@@ -464,8 +461,7 @@ namespace Welnodor.WebPortalClient
 				// Missing API resources fall back to the empty links. A read failure is reported
 				// as critical and also returns the empty links.
 				var apiLinks = apiResources?.Links ?? ApiLinks.Empty;
-				var result = apiLinks.LegalDocuments;
-				return result;
+				return apiLinks.LegalDocuments;
 			}
 			catch (Exception ex)
 			{
@@ -483,8 +479,7 @@ namespace Welnodor.WebPortalClient
 
 			try
 			{
-				var returnValue = _accountService.ActivateAccount(accountId);
-				return returnValue;
+				return _accountService.ActivateAccount(accountId);
 			}
 			catch (InvalidOperationException)
 			{
@@ -545,8 +540,7 @@ namespace Welnodor.WebPortalClient
 			if (IsDisposedOrDisposing)
 				return null;
 
-			var returnValue = await _accountService.LogoutAccountAsync(accountId, LogoutTrigger.UserLogout, true);
-			return returnValue;
+			return await _accountService.LogoutAccountAsync(accountId, LogoutTrigger.UserLogout, true);
 		}
 
 		public async Task RemoveAccountAsync(long accountId)

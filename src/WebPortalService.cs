@@ -614,7 +614,7 @@ namespace Welnodor.WebPortalClient
                 // are read in seconds, e.g. 30 becomes 30 s. Passive accounts are refreshed unless
                 // the setting is explicitly false. A null browser folder uses the installed
                 // WebView2 runtime that InitializeAsync checks.
-                var configuration = new WebPortalConfig
+                return new WebPortalConfig
                 {
                     WebPortalEnvironment = webPortalEnvironment,
                     // configuration defaults
@@ -673,8 +673,6 @@ namespace Welnodor.WebPortalClient
                     LicenseEvaluationDueTime = DentalConfig.ConfigBase.ApplicationSettings.PortalClientLicenseEvaluationDueTime,
                     LicenseEvaluationInterval = DentalConfig.ConfigBase.ApplicationSettings.PortalClientLicenseEvaluationInterval
                 };
-
-            return configuration;
         }
 
         /// <summary>
@@ -704,8 +702,7 @@ namespace Welnodor.WebPortalClient
             // The log level comes from the application setting; the other overload takes any
             // logger.
             Priority[] logLevel = PriorityList.ParsePriorityListFromString(ConfigBase.ApplicationSettings.PortalClientLogLevel);
-            ILogger localLogger = new TraceLogger(logLevel);
-            return InitializeAsync(configuration, appInfo, localLogger);
+            return InitializeAsync(configuration, appInfo, new TraceLogger(logLevel));
         }
 
         /// <summary>
@@ -2255,13 +2252,12 @@ namespace Welnodor.WebPortalClient
 
                 // Is user logged-in and has more than one account?
                 var accounts = _client.GetAccountList(true);
-                bool loginWindowWasClosed = isLoggedIn;
                 // The welcome-back notification requires all of these: the setting is on, the
                 // startup account selection is off, more than one account is stored, and the login
                 // succeeded.
                 bool welcomeBackToastShouldBeShown = ConfigBase.ApplicationSettings.PortalClientShowWelcomeBackNotificationOnStartup
                     && !ConfigBase.ApplicationSettings.PortalClientShowAccountSelectionOnStartup && accounts.Count > 1
-                    && loginWindowWasClosed;
+                    && isLoggedIn;
 
                 if (welcomeBackToastShouldBeShown)
                 {

@@ -84,8 +84,7 @@ internal class DatabaseMigrator : IDatabaseMigrator
                 {
                     transaction.Rollback();
                     _logger.Debug("Database version changed during lock acquisition, retrying");
-                    var errorVersion1 = $"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync VersionChangedDuringLockAcquisition(ExpectedVersion={dbVersion}, ActualVersion={lockedDbVersion}, Attempt={attempt + 1})";
-                    ErrorReporting.AddSessionEvent(errorVersion1);
+                    ErrorReporting.AddSessionEvent($"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync VersionChangedDuringLockAcquisition(ExpectedVersion={dbVersion}, ActualVersion={lockedDbVersion}, Attempt={attempt + 1})");
 
                     // There is no delay after the final attempt, because the loop exits right
                     // after.
@@ -119,14 +118,12 @@ internal class DatabaseMigrator : IDatabaseMigrator
                     {
                         transaction.Rollback();
                         _logger.Error($"Transaction rolled back due to migration failure (Attempt={attempt + 1}, CurrentVersion={lockedDbVersion}, TargetVersion={LatestVersion}, Error={ex})");
-                        var errorMigration = $"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync Failed(Status=RollbackSucceeded, CurrentVersion={lockedDbVersion}, TargetVersion={LatestVersion}, Attempt={attempt + 1}, Error={ex.GetType().Name})";
-                        ErrorReporting.AddSessionEvent(errorMigration);
+                        ErrorReporting.AddSessionEvent($"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync Failed(Status=RollbackSucceeded, CurrentVersion={lockedDbVersion}, TargetVersion={LatestVersion}, Attempt={attempt + 1}, Error={ex.GetType().Name})");
                     }
                     catch (Exception rollbackEx)
                     {
                         _logger.Error($"Failed to rollback transaction after migration failure (Status=RollbackFailed, CurrentVersion={lockedDbVersion}, TargetVersion={LatestVersion}, Attempt={attempt + 1}, OriginalError={ex}, RollbackError={rollbackEx})");
-                        var errorMigration = $"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync Failed(Status=RollbackFailed, CurrentVersion={lockedDbVersion}, TargetVersion={LatestVersion}, Attempt={attempt + 1}, OriginalError={ex.GetType().Name}, RollbackError={rollbackEx.GetType().Name})";
-                        ErrorReporting.AddSessionEvent(errorMigration);
+                        ErrorReporting.AddSessionEvent($"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync Failed(Status=RollbackFailed, CurrentVersion={lockedDbVersion}, TargetVersion={LatestVersion}, Attempt={attempt + 1}, OriginalError={ex.GetType().Name}, RollbackError={rollbackEx.GetType().Name})");
 
                         // Throw detailed exception when both migration and rollback fail (applies to all exception types)
                         throw new DataStoreException($"Database migration failed and transaction rollback also failed.", new AggregateException(ex, rollbackEx));
@@ -140,8 +137,7 @@ internal class DatabaseMigrator : IDatabaseMigrator
             catch (SQLiteException ex) when (IsBusyError(ex))
             {
                 _logger.Debug($"Database is busy, waiting for migration to complete (Attempt={attempt + 1})");
-                var errorMigration = $"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync DatabaseBusy(Status=DatabaseBusy, Attempt={attempt + 1}, ErrorCode={ex.ResultCode})";
-                ErrorReporting.AddSessionEvent(errorMigration);
+                ErrorReporting.AddSessionEvent($"WebPortalClient.DatabaseMigrator.ExecuteMigrationsAsync DatabaseBusy(Status=DatabaseBusy, Attempt={attempt + 1}, ErrorCode={ex.ResultCode})");
 
                 if (attempt < _configuration.MaxRetryAttempts - 1)
                 {

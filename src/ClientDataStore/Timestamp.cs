@@ -17,10 +17,9 @@ namespace Welnodor.WebPortalClient.ClientDataStore
 
         public static DateTimeOffset? FromDB(long value)
         {
-            var timestamp = value <= 0
+            return value <= 0
                 ? (DateTimeOffset?)null
                 : DateTimeOffset.FromUnixTimeMilliseconds(value);
-            return timestamp;
         }
     }
 }

@@ -108,8 +108,7 @@ namespace Welnodor.WebPortalClient.Internal
             try
             {
                 AcquireAccess(token);
-                var awaiter = asyncAction().GetAwaiter();
-                return awaiter.GetResult();
+                return asyncAction().GetAwaiter().GetResult();
             }
             finally
             {

@@ -131,7 +131,7 @@ namespace Welnodor.WebPortalClient.Models
             }
 
             // build
-            var result = new ApiLinks(links)
+            return new ApiLinks(links)
             {
                 // api base
                 ApiBase = GetUriOrDefault("apiBase"),
@@ -174,8 +174,6 @@ namespace Welnodor.WebPortalClient.Models
                 // credits
                 TotalCredits = GetUriOrDefault("totalUserCredits")
             };
-
-            return result;
         }
 
 

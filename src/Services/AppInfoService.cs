@@ -170,8 +170,7 @@ namespace Welnodor.WebPortalClient.Services
                     }
                 }
 
-                var message = $"Sending app-info request (AccountId={account.Id}, UserId={userIdHash}, SessionId={account.Session!.Id}, SessionUUID={account.Session.SessionUuid})";
-                _logger.Debug(message);
+                _logger.Debug($"Sending app-info request (AccountId={account.Id}, UserId={userIdHash}, SessionId={account.Session!.Id}, SessionUUID={account.Session.SessionUuid})");
                 var reply = await _apiClient.UpdateAppInfo(request, context);
 
                 if (reply.IsSuccess())
@@ -237,7 +236,7 @@ namespace Welnodor.WebPortalClient.Services
         {
             // The three application fields come from the login query parameters. ApplicationCID
             // must parse as an int or int.Parse throws.
-            var request = new AppInfoRequest
+            return new AppInfoRequest
             {
                 ClientVersion = _config.ClientVersion,
                 ApplicationCID = int.Parse(_config.LoginQueryParameters["applicationCID"]),
@@ -245,8 +244,6 @@ namespace Welnodor.WebPortalClient.Services
                 ApplicationVersion = _config.LoginQueryParameters["applicationVersion"],
                 AppInfo = MessageEnvelope.Create(_appInfo)
             };
-
-            return request;
         }
 
         #region Handle Network Change

@@ -210,7 +210,7 @@ namespace Welnodor.WebPortalClient.Services
 
         private CaseOrderRequest CreateCaseOrderRequest(OpenCaseOrder request, LicenseKey licenseKey)
         {
-            var caseOrderRequest = new CaseOrderRequest
+            return new CaseOrderRequest
             {
                 ApplicationBranch = _webPortalConfig.ApplicationBranch,
                 ApplicationCustomerId = _webPortalConfig.ApplicationCID,
@@ -241,7 +241,6 @@ namespace Welnodor.WebPortalClient.Services
                 VendorProductName = _webPortalConfig.VendorProductName,
                 VendorProductVersion = _webPortalConfig.VendorProductVersion
             };
-            return caseOrderRequest;
         }
 
         private string? GetCorrelationIdOrDefault(CaseInfo caseInfo)

@@ -367,8 +367,7 @@ namespace Welnodor.WebPortalClient.ViewModel
 				$"clientTrackingId={Uri.EscapeDataString(_client.ClientTrackingId.ToString())}"
 			}.Concat(queryParametersDictionary.Select(parameter => $"{parameter.Key}={Uri.EscapeDataString(parameter.Value)}")).ToArray();
 
-			var uri = new Uri(ClientConfig.WebPortalBaseUri, $"?{string.Join("&", queryParameters)}");
-			return uri;
+			return new Uri(ClientConfig.WebPortalBaseUri, $"?{string.Join("&", queryParameters)}");
 			}
 
 		/// <summary>

@@ -75,8 +75,7 @@ internal static class GetEventLogList
         var data = Encryption.Decrypt(reader.GetBlobAsByteArray(4));
         // A missing timestamp is replaced by the current UTC time, so such an event carries the
         // time it was read.
-        var entity = new EventEntity(id, timestamp.HasValue ? timestamp.GetValueOrDefault() : DateTimeOffset.UtcNow, CreateEventFromData(eventType, data));
-        return entity;
+        return new EventEntity(id, timestamp.HasValue ? timestamp.GetValueOrDefault() : DateTimeOffset.UtcNow, CreateEventFromData(eventType, data));
     }
 
     /// <summary>

@@ -118,7 +118,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
 			var lastLogout = Timestamp.FromDB(reader.GetInt64(6));
 			var lastModified = Timestamp.FromDB(reader.GetInt64(7));
 
-			var entity = new UserAccountEntity()
+			return new UserAccountEntity()
 			{
 				LocalId = userAccountId,
 				IdentityProvider = identityProvider,
@@ -129,8 +129,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Commands
 				UserId = userId,
 				LastModified = lastModified
 			};
-
-			return entity;
 		}
 	}
 }

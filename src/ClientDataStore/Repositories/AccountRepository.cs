@@ -295,7 +295,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 return null;
             }
 
-            var entity = new UserAccountEntity
+            return new UserAccountEntity
             {
                 UserId = item.UserId,
                 IdentityProvider = item.IdentityProvider,
@@ -305,7 +305,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 LastLogout = item.LastLogout,
                 LastModified = item.LastModified,
             };
-            return entity;
         }
 
         private Account ConvertFromEntity(UserAccountEntity entity)
@@ -315,14 +314,13 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 return null;
             }
 
-            var item = new Account(entity.LocalId, entity.UserId, entity.IdentityProvider, entity.HasRealIdentity)
+            return new Account(entity.LocalId, entity.UserId, entity.IdentityProvider, entity.HasRealIdentity)
             {
                 LastLogin = entity.LastLogin,
                 LastLoginError = entity.LastLoginError,
                 LastLogout = entity.LastLogout,
                 LastModified = entity.LastModified,
             };
-            return item;
         }
     }
 }

@@ -62,12 +62,10 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
             }
 
             var links = ApiLinks.CreateFromLinks(entity.DataV1.Links);
-            var api = new ApiResources(entity.Version, links, entity.Signature)
+            return new ApiResources(entity.Version, links, entity.Signature)
             {
                 LastModified = entity.LastModified
             };
-
-            return api;
         }
 
         private ApiResourcesEntity ConvertToEntity(ApiResources item)
@@ -77,7 +75,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 return null;
             }
 
-            var entity = new ApiResourcesEntity
+            return new ApiResourcesEntity
             {
                 Version = item.Version,
                 Signature = item.LinksSignature,
@@ -87,7 +85,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                     Links = item.Links.GetAllLinks()
                 }
             };
-            return entity;
         }
     }
 }

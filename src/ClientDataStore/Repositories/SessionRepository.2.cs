@@ -97,7 +97,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
             // Fields are copied one by one. A property added to Session or SessionDataV1 needs a
             // line here and in ConvertToEntity, or it silently keeps its default after a save and
             // reload.
-            var session = new Session(_keyProvider)
+            return new Session(_keyProvider)
             {
                 Id = entity.LocalId,
                 AccountId = entity.UserAccountId,
@@ -118,7 +118,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 IsSessionTerminating = entity.DataV1.IsSessionTerminating,
                 SessionTerminationMessage = entity.DataV1.SessionTerminationMessage
             };
-            return session;
         }
 
         private SessionEntity? ConvertToEntity(Session? item)
@@ -129,7 +128,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
             }
 
             // LocalId stays at -1, so the stored id comes only from the command's result.
-            var sessionEntity = new SessionEntity
+            return new SessionEntity
             {
                 UserAccountId = item.AccountId,
                 Version = item.ApiVersion,
@@ -152,7 +151,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                     SessionTerminationMessage = item.SessionTerminationMessage
                 }
             };
-            return sessionEntity;
         }
     }
 }

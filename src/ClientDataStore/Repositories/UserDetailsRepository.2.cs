@@ -60,7 +60,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
 
             // The model's Id is not copied, so the entity keeps LocalId -1. Any field added to
             // UserDetails needs a line here and in ConvertFromEntity.
-            var entity = new UserDetailsEntity
+            return new UserDetailsEntity
             {
                 UserAccountId = item.AccountId,
                 Version = item.ApiVersion,
@@ -77,8 +77,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                     IsEnabled = item.IsEnabled
                 }
             };
-
-            return entity;
         }
 
         private UserDetails? ConvertFromEntity(UserDetailsEntity? entity)
@@ -88,7 +86,7 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 return null;
             }
 
-            var item = new UserDetails
+            return new UserDetails
             {
                 Id = entity.LocalId,
                 AccountId = entity.UserAccountId,
@@ -103,8 +101,6 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
                 PreferredLanguage = entity.DataV1.PreferredLanguage,
                 IsEnabled = entity.DataV1.IsEnabled
             };
-
-            return item;
         }
 
     }

@@ -86,7 +86,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                     // This short-circuits before any network call. The flag is persisted below
                     // after a 410 "Session terminated", so from then on every attempt ends here
                     // and asks the user to log in again.
-                    var sessionTerminationResult = new RefreshSessionResult(session, false, false, false)
+                    return new RefreshSessionResult(session, false, false, false)
                     {
                         UserLoginRequired = true,
                         SessionTerminationInProgress = true,
@@ -95,7 +95,6 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                         Exception = new SessionTerminatedException("Session is in the process of being terminated.", session.Id, session.SessionTerminationMessage, true),
                         ErrorReportingAdditionalMessage = "WebPortalClient.SessionHandler.RefreshSessionAsync.SessionTerminationInProgress"
                     };
-                    return sessionTerminationResult;
                 }
 
                 // forceRefresh skips the validity check. Without it, a token that is still good
