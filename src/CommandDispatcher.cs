@@ -25,7 +25,7 @@ namespace Welnodor.WebPortalClient
         /// <summary>
         /// The value -1 makes Dispose wait for the consumer without limit.
         /// </summary>
-        readonly int _commandQueueDisposalTimeout = -1;
+        readonly int _commandQueueDisposalTimeout = Timeout.Infinite;
         long _commandOperationId = 0;
         /// <summary>
         /// This is null while running, false while Dispose runs and true afterwards. SendAsync
@@ -37,7 +37,7 @@ namespace Welnodor.WebPortalClient
         {
             // The argument is in seconds, so 5 becomes 5000 ms. Zero or a negative value gives -1,
             // an unbounded wait.
-            _commandQueueDisposalTimeout = (commandQueueDisposalTimeout >= 1) ? (int)TimeSpan.FromSeconds(commandQueueDisposalTimeout).TotalMilliseconds : -1;
+            _commandQueueDisposalTimeout = (commandQueueDisposalTimeout >= 1) ? (int)TimeSpan.FromSeconds(commandQueueDisposalTimeout).TotalMilliseconds : Timeout.Infinite;
             _handlers = new ConcurrentDictionary<Type, ICommandHandler>();
             _commandQueue = new BlockingCollection<CommandOperation>(new ConcurrentQueue<CommandOperation>());
             // The comparer makes equal commands share one pending operation instead of queuing

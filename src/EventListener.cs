@@ -144,7 +144,7 @@ namespace Welnodor.WebPortalClient
 
             // One-shot, 500 ms debounce. Each write pushes the tick back, so a burst of writes
             // gives a single read about 500 ms after the last one.
-            _timer.Change(500, -1);
+            _timer.Change(500, Timeout.Infinite);
         }
 
         /// <summary>

@@ -266,6 +266,6 @@ internal class DatabaseMigrator : IDatabaseMigrator
         var exponentialDelay = _configuration.BaseRetryDelayMs * (int)Math.Pow(2, clampedAttempt);
         var jitter = RND.Next(0, exponentialDelay / 4);
         var delay = exponentialDelay + jitter;
-        return Math.Min(delay, 2000);
+        return Math.Min(delay, _configuration.MaxRetryDelayMs);
     }
 }
