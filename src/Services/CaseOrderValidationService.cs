@@ -157,7 +157,7 @@ namespace Welnodor.WebPortalClient.Services
                 // marks it Timeout.
                 caseOrderService.OpenCaseAsync(caseOrder, caseOrderContext, cancellationToken)
                     .ContinueWith(task => OnHandleOpenCaseResult(task, openCaseOrderData), cancellationToken)
-                    .ConfigureAwait(false); // We need to continue the task in our OnOpenCaseResult, because the result handler of the UI library may be blocking while waiting.
+                    .ConfigureAwait(false); // We need to continue the task in our OnHandleOpenCaseResult, because the result handler of the UI library may be blocking while waiting.
 
                 ErrorReporting.AddSessionEvent($"WebPortalClient.CaseOrderValidationService.ApproveCaseOrder OpenCase (CaseOrderId={openCaseOrderData.GetCaseOrderId()})");
             }

@@ -62,7 +62,7 @@ namespace Welnodor.WebPortalClient.Services
         /// </param>
         /// <param name="logger">
         /// Used to write log entries due to operations performed by the service. 
-        /// Specify <see cref="NullableLogger"/> in order to disable logging.
+        /// Specify <see cref="Logger.Ignore"/> in order to disable logging.
         /// </param>
         /// <param name="config">
         /// The application configuration properties.

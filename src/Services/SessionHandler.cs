@@ -12,7 +12,7 @@ using Welnodor.WebPortalClient.Models.Commands;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using IoC = DentalConfig.ErrorReporting;
+using DentalConfig;
 
 namespace Welnodor.WebPortalClient.Services
 {
@@ -188,7 +188,7 @@ namespace Welnodor.WebPortalClient.Services
                 if (reply.IsSuccess())
                 {
                     _logger.Debug($"Refresh session request succeeded (AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={session.Id}, SessionUUID={session.SessionUuid}, RequestId={reply.RequestId})");
-                    IoC.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync RefreshSucceeded(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
+                    ErrorReporting.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync RefreshSucceeded(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
                     result.TokenRefreshRequestSucceeded = true;
                     session.LastRefresh = DateTimeOffset.UtcNow;
                     // Null rather than false clears a flag set by an earlier 400 reply. Only a
@@ -211,7 +211,7 @@ namespace Welnodor.WebPortalClient.Services
                     WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorSessionHandler_RefreshSession_Request");
                     // RefreshTokenValid reads the flag after the 400 check above, so it shows the
                     // state this reply produced. An unset flag counts as valid.
-                    IoC.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync RefreshFailed(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid}, RefreshTokenValid={!session.IsRefreshTokenInvalid.GetValueOrDefault(false)})");
+                    ErrorReporting.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync RefreshFailed(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid}, RefreshTokenValid={!session.IsRefreshTokenInvalid.GetValueOrDefault(false)})");
 
                     result.TokenRefreshRequestSucceeded = false;
                     result.ErrorMessage = "Failed to refresh session.";
@@ -231,7 +231,7 @@ namespace Welnodor.WebPortalClient.Services
             {
                 _logger.Warn($"Refresh session request failed (AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={session.Id}, SessionUUID={session.SessionUuid}). {ex}");
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorSessionHandler_RefreshSession_RequestException");
-                IoC.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync RequestFailedWithException(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
+                ErrorReporting.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync RequestFailedWithException(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
 
                 result.ErrorMessage = "Refresh session request failed with exception.";
                 result.Exception = ex;
@@ -275,7 +275,7 @@ namespace Welnodor.WebPortalClient.Services
             catch (ValidationException valEx)
             {
                 _logger.Error($"Received an invalid session (AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={session.Id}, SessionUUID={session.SessionUuid}). {valEx}");
-                IoC.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync TokenValidationFailed(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
+                ErrorReporting.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync TokenValidationFailed(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorSessionHandler_RefreshSession_TokenValidation");
 
                 result.TokenValidationSucceeded = false;
@@ -286,7 +286,7 @@ namespace Welnodor.WebPortalClient.Services
             catch (Exception ex)
             {
                 _logger.Error($"Error writing session to client storage (AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={session.Id}, SessionUUID={session.SessionUuid}). {ex}");
-                IoC.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync DatabaseWriteFailed(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
+                ErrorReporting.AddSessionEvent($"WebPortalClient.SessionHandler.RefreshSessionAsync DatabaseWriteFailed(AccountId={session.AccountId}, UserId={WebPortalStatistics.HashUserIdForStatistics(session.UserId)}, SessionId={sessionId}, SessionUUID={session.SessionUuid})");
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorSessionHandler_RefreshSession_DBWriteException");
 
                 result.IsCriticalError = true;
