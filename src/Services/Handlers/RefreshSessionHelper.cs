@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 
 namespace Welnodor.WebPortalClient.Services.Handlers
 {
-    // OPERATION Intentionally internal - provides session refresh using CancellationToken.
+    // Intentionally internal - provides session refresh using CancellationToken.
     internal class RefreshSessionHelper
     {
         /// <summary>
@@ -154,7 +154,7 @@ namespace Welnodor.WebPortalClient.Services.Handlers
                 }
                 else
                 {
-                    // OPERATION Handle HTTP 410 Gone: differentiate "Session terminated" from "Session expired"
+                    // Handle HTTP 410 Gone: differentiate "Session terminated" from "Session expired"
                     // The server returns {"error":"...","message":"..."} with a specific error type for HTTP 410.
                     if (refreshResponse.StatusCode == HttpStatusCode.Gone && !string.IsNullOrEmpty(refreshResponse.ErrorMessage))
                     {

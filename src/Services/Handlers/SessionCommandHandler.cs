@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Welnodor.WebPortalClient.Services.Handlers
 {
-    // OPERATION Intentionally internal - provides session commands (RefreshSession) using ClientAccessSynchronizer and CancellationToken.
+    // Intentionally internal - provides session commands (RefreshSession) using ClientAccessSynchronizer and CancellationToken.
     internal class SessionCommandHandler : ICommandHandler<RefreshSessionCommand, RefreshSessionResult>, ICommandHandler
     {
         /// <summary>
