@@ -525,7 +525,7 @@ namespace Welnodor.WebPortalClient
             // endpoint belongs to a different environment.
             var licenseServerEnvironment = (SoftwareLicenseServerEnvironment)webPortalEnvironment;
 
-            AssemblyName executableAssemblyName = Assembly.GetEntryAssembly().GetName();
+            AssemblyName executableAssemblyName = (Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).GetName();
             Version clientAssemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
             Version applicationVersion = executableAssemblyName.Version;
 
