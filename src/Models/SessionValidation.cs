@@ -21,6 +21,9 @@ namespace Welnodor.WebPortalClient.Models
         /// </summary>
         private readonly List<Exception> _exceptions = new List<Exception>();
 
+        // Read from the access token by ValidateAccessToken; stays null unless it decodes as a JWT.
+        private string _accessTokenSubject;
+
         /// <summary>
         /// All checks run once in the constructor, so the object is a snapshot of the session at
         /// that time. Only ArgumentException is caught here; other exceptions reach the caller.
@@ -176,7 +179,7 @@ namespace Welnodor.WebPortalClient.Models
 
             IsSubjectValid = !string.IsNullOrEmpty(sessionToken.Subject) &&
                              (session.AccessTokenFormat != TokenFormat.Jwt ||
-                              Session.TryDecodeJwtToken(session.AccessToken, out var accessToken) && accessToken.Subject == sessionToken.Subject);
+                              _accessTokenSubject == sessionToken.Subject);
             IsRefreshTokenValid = IsValidUuid(GetClaimValueOrDefault(sessionToken.Claims, "ref_tkn"), session.RefreshToken);
             IsSessionIdValid = IsValidUuid(GetClaimValueOrDefault(sessionToken.Claims, "sid"), session.SessionUuid);
         }
@@ -234,6 +237,7 @@ namespace Welnodor.WebPortalClient.Models
                     {
                         AccessTokenExpirationTime = token.ValidTo;
                         AccessTokenCreateTime = token.IssuedAt;
+                        _accessTokenSubject = token.Subject;
                         IsAccessTokenValid = true;
                     }
                     else
