@@ -1439,7 +1439,7 @@ namespace Welnodor.WebPortalClient
             }
             finally
             {
-                if (!loginOptions.SkipLock && lockTaken)
+                if (lockTaken)
                 {
                     try
                     {
