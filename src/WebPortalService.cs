@@ -977,12 +977,12 @@ namespace Welnodor.WebPortalClient
             if (!string.IsNullOrEmpty(serviceRequestReason))
                 eventDetails += ", ServiceRequestReason=" + serviceRequestReason;
 
-            string activeUserHash = account.UserIdHash;
+            string userIdHash = account.UserIdHash;
 
             try
             {
-                ErrorReporting.AddSessionEvent($"WebPortalClient.OpenAccountProfileInDefaultBrowser (Reason={reason}, UserId={activeUserHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}{eventDetails})");
-                _client.Logger.Trace($"Open account profile in default browser (Reason={reason}, UserId={activeUserHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}{eventDetails})");
+                ErrorReporting.AddSessionEvent($"WebPortalClient.OpenAccountProfileInDefaultBrowser (Reason={reason}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}{eventDetails})");
+                _client.Logger.Trace($"Open account profile in default browser (Reason={reason}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}{eventDetails})");
 
                 IWebPortalConfig config = _client.WebPortalConfig;
 
@@ -1052,7 +1052,7 @@ namespace Welnodor.WebPortalClient
             {
                 ErrorReporting.AddSessionEvent($"WebPortalClient.OpenAccountProfileInDefaultBrowser Failed");
                 WebPortalStatistics.StatisticsLogUsage("WebPortalClient.ErrorWPSOpenProfileInBrowser");
-                _client.Logger.Warn($"Open account profile in default browser failed (Reason={reason}, UserId={activeUserHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}{eventDetails}). {ex}");
+                _client.Logger.Warn($"Open account profile in default browser failed (Reason={reason}, UserId={userIdHash}, IdentityProvider={account.IdentityProvider}, SessionUUID={account.SessionUuid}{eventDetails}). {ex}");
                 // Every failure, including one from escaping or the browser start, is logged and
                 // reported as false.
                 return false;

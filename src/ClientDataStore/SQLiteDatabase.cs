@@ -123,11 +123,11 @@ internal static class SQLiteDatabase
                 ResetDatabase(connection, logger);
             }
 
-            using var fk = connection.CreateCommand();
+            using var foreignKeysCommand = connection.CreateCommand();
             // foreign_keys is a per-connection setting and is not stored in the file, so it must
             // be set on every open.
-            fk.CommandText = "PRAGMA foreign_keys=ON";
-            fk.ExecuteNonQuery();
+            foreignKeysCommand.CommandText = "PRAGMA foreign_keys=ON";
+            foreignKeysCommand.ExecuteNonQuery();
 
             return connection;
         }

@@ -10,8 +10,8 @@ internal static class WaitHandleExtensions
     {
         // WaitAny returns the lowest signalled index. If the handle and the cancellation are both
         // signalled, the handle wins and true is returned.
-        var triggeredHandle = WaitHandle.WaitAny(new[] { handle, cancellationToken.WaitHandle }, millisecondsTimeout);
-        switch (triggeredHandle)
+        var signaledIndex = WaitHandle.WaitAny(new[] { handle, cancellationToken.WaitHandle }, millisecondsTimeout);
+        switch (signaledIndex)
         {
             case 0: // handle
                 return true;

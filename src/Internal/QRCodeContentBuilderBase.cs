@@ -91,8 +91,8 @@ namespace Welnodor.WebPortalClient.Internal
                     // Cuts at the last '&' before the limit so that no field is split. Example:
                     // "X&ER=abc&S=def&EX=ghi" with a limit of 15 finds '&' at index 14 and keeps
                     // "X&ER=abc&S=def". With no '&' past index 0 it cuts hard at the limit.
-                    var lastIndexOf = content.LastIndexOf('&', _qrCodeMaxLetters - 1);
-                    content = lastIndexOf > 0 ? content[..lastIndexOf] : content[.._qrCodeMaxLetters];
+                    var lastSeparatorIndex = content.LastIndexOf('&', _qrCodeMaxLetters - 1);
+                    content = lastSeparatorIndex > 0 ? content[..lastSeparatorIndex] : content[.._qrCodeMaxLetters];
                 }
 
                 return content;

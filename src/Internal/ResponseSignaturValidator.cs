@@ -181,15 +181,15 @@ namespace Welnodor.WebPortalClient.Internal
         /// </summary>
         private static byte[] Combine(params byte[][] arrays)
         {
-            var rv = new byte[arrays.Sum(a => a.Length)];
+            var combined = new byte[arrays.Sum(a => a.Length)];
             var offset = 0;
             foreach (var array in arrays)
             {
-                Buffer.BlockCopy(array, 0, rv, offset, array.Length);
+                Buffer.BlockCopy(array, 0, combined, offset, array.Length);
                 offset += array.Length;
             }
 
-            return rv;
+            return combined;
         }
     }
 }

@@ -210,7 +210,7 @@ namespace Welnodor.WebPortalClient.Models
                 return false;
             }
 
-            return comparand == null || Guid.TryParse(comparand, out var comparandGuild) && guid == comparandGuild;
+            return comparand == null || Guid.TryParse(comparand, out var comparandGuid) && guid == comparandGuid;
         }
         
         private void ValidateAccessToken(Session session)

@@ -69,7 +69,7 @@ namespace Welnodor.WebPortalClient.Services
         /// <returns></returns>
         public async Task<bool> UpdateApiResourcesAsync(CancellationToken cancellationToken)
         {
-            return await UpdateApiResourcesInteralAsync(cancellationToken);
+            return await UpdateApiResourcesInternalAsync(cancellationToken);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Welnodor.WebPortalClient.Services
         /// resources exist. Returns false on a signature validation failure or when nothing is
         /// stored to fall back on. Cancellation and unexpected errors are rethrown.
         /// </summary>
-        private async Task<bool> UpdateApiResourcesInteralAsync(CancellationToken cancellationToken)
+        private async Task<bool> UpdateApiResourcesInternalAsync(CancellationToken cancellationToken)
         {
             try
             {

@@ -722,12 +722,12 @@ internal sealed class CloudOperationsService
     {
         string productMode = "";
 
-        SoftwareLicenseContext slc;
+        SoftwareLicenseContext licenseContext;
         if (account is not null
             && _licenseContextRepository is not null
-            && _licenseContextRepository.TryGet(account.Id, out slc))
+            && _licenseContextRepository.TryGet(account.Id, out licenseContext))
         {
-            productMode = slc.ProductMode;
+            productMode = licenseContext.ProductMode;
         }
 
         return productMode;

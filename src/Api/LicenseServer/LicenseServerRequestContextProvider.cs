@@ -44,10 +44,10 @@ namespace Welnodor.WebPortalClient.Api.LicenseServer
 		public RequestContext GetContext(long sessionId)
 		{
 			var accessToken = "";
-			var sesion = _sessionRepository.Get(sessionId);
-			if(sesion != null)
+			var session = _sessionRepository.Get(sessionId);
+			if(session != null)
 			{
-				accessToken = sesion.AccessToken;
+				accessToken = session.AccessToken;
 			}
 			return new RequestContext(accessToken);
 		}
