@@ -20,13 +20,10 @@ namespace Welnodor.WebPortalClient.Internal
                 return "";
             }
 
-            var sha1Content = "";
             using (HashAlgorithm sha1 = SHA1.Create())
             {
-                sha1Content = ByteArrayToHexString(sha1.ComputeHash(Encoding.UTF8.GetBytes(content)));
+                return ByteArrayToHexString(sha1.ComputeHash(Encoding.UTF8.GetBytes(content)));
             }
-
-            return sha1Content;
         }
 
         /// <summary>

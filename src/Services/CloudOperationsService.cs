@@ -513,8 +513,7 @@ internal sealed class CloudOperationsService
                         var apiModel = reply.Content.Operations[i];
                         if (apiModel is not null)
                         {
-                            var model = new Models.CloudOperationInfo(apiModel.OperationId, apiModel.IsAllowed, apiModel.IsHidden, apiModel.ExpectedDuration);
-                            result.Operations[i] = model;
+                            result.Operations[i] = new Models.CloudOperationInfo(apiModel.OperationId, apiModel.IsAllowed, apiModel.IsHidden, apiModel.ExpectedDuration);
                         }
                     }
                 }

@@ -355,7 +355,6 @@ namespace Welnodor.WebPortalClient.ViewModel
 				}
 
 			MessageEnvelope<WebPortalAppInfo> appInfo = MessageEnvelope.Create(_client.AppInfo);
-			_ = appInfo.MessageCreationTimeUtc;
 			string appInfoData = appInfo.JsonifyCompressEncryptAndTransformToBase64(_client.WebPortalConfig.SessionKeyProvider.AppInfoMessageKey);
 
 			string[] queryParameters = new[]
