@@ -5,7 +5,7 @@ using Welnodor.WebPortalClient.Models;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="IWebPortalClient.AccountAdded"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.AccountAdded"/>
     /// </summary>
     public sealed class AccountAddedEventArgs : EventArgs
     {

@@ -3,7 +3,7 @@ using System;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="IWebPortalClient.AccountLoggedIn"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.AccountLoggedIn"/>
     /// </summary>
     public sealed class AccountLoggedInEventArgs : EventArgs
     {

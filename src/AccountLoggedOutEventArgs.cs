@@ -3,7 +3,7 @@ using System;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="IWebPortalClient.AccountLoggedOut"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.AccountLoggedOut"/>
     /// </summary>
     public sealed class AccountLoggedOutEventArgs : EventArgs
     {

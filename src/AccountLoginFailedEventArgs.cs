@@ -3,7 +3,7 @@ using System;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="IWebPortalClient.AccountLoginFailed"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.AccountLoginFailed"/>
     /// </summary>
     public sealed class AccountLoginFailedEventArgs : EventArgs
     {

@@ -3,7 +3,7 @@ using System;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="IWebPortalClient.AccountLogoutFailed"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.AccountLogoutFailed"/>
     /// </summary>
     public sealed class AccountLogoutFailedEventArgs : EventArgs
     {

@@ -3,7 +3,7 @@ using System;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="IWebPortalClient.AccountRemoved"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.AccountRemoved"/>
     /// </summary>
     public sealed class AccountRemovedEventArgs : EventArgs
     {

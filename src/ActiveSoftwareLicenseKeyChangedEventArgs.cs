@@ -4,7 +4,7 @@ using System.Linq;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.ActiveSoftwareLicenseKeyChanged"/>
+    /// This class defines parameters used to handle the event from <see cref="WebPortalClient.ActiveLicenseKeyChanged"/>
     /// </summary>
     public class ActiveSoftwareLicenseKeyChangedEventArgs : EventArgs
     {

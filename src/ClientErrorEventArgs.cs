@@ -3,7 +3,7 @@ using System;
 namespace Welnodor.WebPortalClient
 {
     /// <summary>
-    /// This class defines parameters needed to handle the event from <see cref="IWebPortalClient.Error"/>
+    /// This class defines parameters needed to handle the event from <see cref="WebPortalClient.ClientError"/>
     /// </summary>
     public sealed class ClientErrorEventArgs : EventArgs
     {
@@ -48,7 +48,7 @@ namespace Welnodor.WebPortalClient
         public Exception Exception { get; }
 
         /// <summary>
-        /// See <see cref="WebPortalClientError"/> class
+        /// Additional message passed to error reporting
         /// </summary>
         public string ErrorReportingAdditionalMessage { get; }
         /// <summary>

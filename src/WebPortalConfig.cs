@@ -238,7 +238,7 @@ namespace Welnodor.WebPortalClient
         }
 
         /// <summary>
-        /// Gets or sets a value specifying if the <see cref="AccessSynchronizer"/> enforces a valid token check.
+        /// Gets or sets a value specifying if the login of <see cref="WebPortalService"/> enforces a valid refresh token check.
         /// </summary>
         public bool EnforceValidRefreshTokenForCloudConnectionMode
         {

@@ -134,7 +134,7 @@ namespace Welnodor.WebPortalClient
         }
 
         /// <summary>
-        /// Occurs when a user has been logged in into an account via <see cref="LoginUserAsync()"/>.
+        /// Occurs when a user has been logged in into an account via <see cref="LoginUserAsync(LoginOptions)"/>.
         /// </summary>
         /// <remarks>
         /// For clients in console mode, this event will be raised by a different thread that belongs to the system internals.
@@ -143,7 +143,7 @@ namespace Welnodor.WebPortalClient
         public event EventHandler<AccountLoggedInEventArgs> AccountLoggedIn;
 
         /// <summary>
-        /// Occurs when the user should create a new login session via <see cref="LoginUserAsync()"/>.
+        /// Occurs when the user should create a new login session via <see cref="LoginUserAsync(LoginOptions)"/>.
         /// </summary>
         /// <remarks>
         /// For clients in console mode, this event will be raised by a different thread that belongs to the system internals.
@@ -172,8 +172,7 @@ namespace Welnodor.WebPortalClient
         public event EventHandler<AccountLogoutFailedEventArgs> AccountLogoutFailed;
 
         /// <summary>
-        /// Occurs when another account has been activated or if the
-        /// previously active account gets <see cref="IAccount.Enabled"/> to <see langword="false"/>.
+        /// Occurs when another account has been activated.
         /// </summary>
         /// <remarks>
         /// For clients in console mode, this event will be raised by a different thread that belongs to the system internals.
@@ -211,7 +210,7 @@ namespace Welnodor.WebPortalClient
         /// <list type="bullet">
         ///     <item>
         ///         <description>
-        ///             Login of a user into an additional account via <see cref="LoginUserAsync()"/>.
+        ///             Login of a user into an additional account via <see cref="LoginUserAsync(LoginOptions)"/>.
         ///         </description>
         ///     </item>
         ///     <item>
@@ -221,9 +220,7 @@ namespace Welnodor.WebPortalClient
         ///     </item>
         ///     <item>
         ///         <description>
-        ///             Activation of another account
-        ///             or if the previously active account gets <see cref="IAccount.Enabled"/>
-        ///             to <see langword="false"/>.
+        ///             Activation of another account.
         ///         </description>
         ///     </item>
         /// </list>
@@ -920,7 +917,7 @@ namespace Welnodor.WebPortalClient
         }
 
         /// <summary>
-        /// Opens the account profile in Default browser. Supports only single sign-on accounts.
+        /// Opens the account profile in Default browser. Supports only accounts with a session and a real identity.
         /// Have a look in <see cref="CanOpenAccountProfileInDefaultBrowser()"/> yourself.
         /// </summary>
         /// <param name="reason">The reason. Must exist in the portal webservice. Development team will create this, if you tell them why you want.</param>
@@ -942,7 +939,7 @@ namespace Welnodor.WebPortalClient
         }
 
         /// <summary>
-        /// Opens the account profile in Default browser. Supports only single sign-on accounts.
+        /// Opens the account profile in Default browser. Supports only accounts with a session and a real identity.
         /// Have a look in <see cref="CanOpenAccountProfileInDefaultBrowser(IAccount)"/> yourself.
         /// </summary>
         /// <param name="account">The account to use</param>

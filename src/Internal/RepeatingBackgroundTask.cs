@@ -122,7 +122,6 @@ namespace Welnodor.WebPortalClient.Internal
         /// Restart with the adjusted schedule asynchronously
         /// </summary>
         /// <param name="dueTime">The due time</param>
-        /// <returns>True in case the schedule was adjusted</returns>
         public Task RestartWithAdjustedScheduleAsnyc(TimeSpan dueTime)
         {
             return RestartWithAdjustedScheduleAsnyc(dueTime, null);
@@ -133,7 +132,6 @@ namespace Welnodor.WebPortalClient.Internal
         /// </summary>
         /// <param name="dueTime">The due time</param>
         /// <param name="interval">The interval</param>
-        /// <returns>True in case the schedule was adjusted</returns>
         public async Task RestartWithAdjustedScheduleAsnyc(TimeSpan? dueTime, TimeSpan? interval)
         {
             // With nothing to change the schedule stays as it is.
@@ -186,8 +184,8 @@ namespace Welnodor.WebPortalClient.Internal
         /// <summary>
         /// Runs the timer
         /// </summary>
-        /// <param name="dueTime">The first attempt of the token to run</param>
-        /// <param name="interval">The interval between the attempts of the token to run</param>
+        /// <param name="dueTime">The delay before the first run of the work</param>
+        /// <param name="interval">The delay between runs of the work</param>
         /// <param name="cancellationToken">The cancellation token.</param>
         private async Task RunTimerAsync(TimeSpan dueTime, TimeSpan interval, CancellationToken cancellationToken)
         {

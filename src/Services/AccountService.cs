@@ -517,7 +517,7 @@ namespace Welnodor.WebPortalClient.Services
         }
 
         /// <summary>
-        /// Gets an account by a user id.
+        /// Gets an account by its account id.
         /// </summary>
         /// <param name="accountId">The account id.</param>
         /// <param name="eagerLoading">If set to true, the active session is loaded as well.</param>

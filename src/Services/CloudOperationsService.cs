@@ -72,7 +72,6 @@ internal sealed class CloudOperationsService
     /// <param name="requestReason">The reason why the Web Portal CloudOperations Create endpoint is called.</param>
     /// <returns>
     /// The task object representing the asynchronous operation.
-    /// Hint: Cast the result to the type <see cref="CreateCloudOperationResult"/>.
     /// </returns>
     public Task<CreateCloudOperationResult> CreateOperationAsync(
         string operationId,
@@ -118,7 +117,6 @@ internal sealed class CloudOperationsService
     /// </summary>
     /// <returns>
     /// The task object representing the asynchronous operation.
-    /// Hint: Cast the result to the type <see cref="CloudOperationStatusResult"/>.
     /// </returns>
     public Task<CloudOperationStatusResult> GetStatusAsync()
     {

@@ -198,10 +198,8 @@ namespace Welnodor.WebPortalClient.ViewModel
 			if (!IsNavigationEnabled || _loginDialog == null)
 				return;
 
-#pragma warning disable CA2012 // Use ValueTasks correctly
-			// The returned ValueTask is not awaited, so this call only begins navigation.
+			// NavigateTo only begins navigation.
 			_loginDialog.NavigateTo(uri);
-#pragma warning restore CA2012 // Use ValueTasks correctly
 			}
 
 		internal void ResetNavigationError ( )
