@@ -24,7 +24,7 @@ internal static class DeleteUserDetails
         try
         {
             using var command = connection.CreateCommand();
-            command.CommandText = "DELETE FROM UserDetails WHERE id = $id AND apiVersion = $apiVersion";
+            command.CommandText = "DELETE FROM UserDetails WHERE userAccounts_id = $id AND apiVersion = $apiVersion";
             command.Parameters.AddWithValue("$id", userAccountId);
             // The version is bound in its string form, so it has to match the form used when the
             // row was written.
@@ -50,7 +50,7 @@ internal static class DeleteUserDetails
         try
         {
             using var command = connection.CreateCommand();
-            command.CommandText = "DELETE FROM UserDetails WHERE id = $id";
+            command.CommandText = "DELETE FROM UserDetails WHERE userAccounts_id = $id";
             command.Parameters.AddWithValue("$id", userAccountId);
             command.ExecuteNonQuery();
         }

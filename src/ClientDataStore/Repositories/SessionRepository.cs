@@ -58,11 +58,10 @@ namespace Welnodor.WebPortalClient.ClientDataStore.Repositories
         public bool AddOrUpdate(Session item)
         {
             var signatureValidation = new ApiLinksValidation(item.Links.GetAllLinks(), item.LinksSignature, _keyProvider);
+            signatureValidation.EnsureSucceeded();
 
             var entity = ConvertToEntity(item);
             SessionEntity dbEntity = AddOrUpdateSession.Execute(GetConnection(), Logger, entity);
-
-            signatureValidation.EnsureSucceeded();
 
             item.Status = dbEntity.Status;
             item.LastModified = dbEntity.LastModified;
