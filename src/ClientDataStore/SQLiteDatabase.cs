@@ -219,13 +219,18 @@ internal static class SQLiteDatabase
     {
         try
         {
-            // Any migration error, including cancellation, is wrapped as DataStoreException. The
+            // Any migration error except cancellation is wrapped as DataStoreException. The
             // caller treats that as a reason to recreate the database.
             await migrator.ExecuteMigrationsAsync(connection, cancellationToken);
         }
         catch (Exception ex)
         {
             connection?.Dispose();
+            if (ex is OperationCanceledException)
+            {
+                throw;
+            }
+
             logger.Error($"Failed to execute database migrations (Error={ex})");
             throw new DataStoreException("Failed to execute database migrations. See inner exception for details.", ex);
         }
@@ -235,14 +240,13 @@ internal static class SQLiteDatabase
             // The Schema table must exist by now. A missing table raises SQLiteException, which
             // becomes DataStoreCorruptException.
             EnsureCompatibleVersion(connection, DatabaseVersion, logger);
+            EnsureIntegrityCheck(connection, logger);
         }
         catch (DataStoreException)
         {
             connection?.Dispose();
             throw;
         }
-
-        EnsureIntegrityCheck(connection, logger);
     }
 
     private static void EnsureCompatibleVersion(SQLiteConnection connection, int requiredVersion, ILogger logger)

@@ -27,6 +27,8 @@ public class DataStoreTests
             provider.AccountRepository.AddOrUpdate(new Account("user-1", "welnodor", true));
         }
 
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.OpenAsync(cancellationToken: new CancellationToken(true)));
+
         var logger = new ListLogger();
         using (var provider = await store.OpenAsync(logger))
         {

@@ -11,11 +11,11 @@ internal sealed class TestStore : IDisposable
 
     public static TestKeys Keys { get; } = new();
 
-    public async Task<SQLiteRepositoryProvider> OpenAsync(ListLogger logger = null, bool resetDatabase = false)
+    public async Task<SQLiteRepositoryProvider> OpenAsync(ListLogger logger = null, bool resetDatabase = false, CancellationToken cancellationToken = default)
     {
         logger ??= new ListLogger();
         IDatabaseMigrator migrator = DatabaseMigratorFactory.CreateDefaultMigrator(new DatabaseMigratorConfiguration(), logger);
-        var connection = await SQLiteDatabase.CreateAndOpenConnectionAsync(Path, logger, migrator, resetDatabase);
+        var connection = await SQLiteDatabase.CreateAndOpenConnectionAsync(Path, logger, migrator, resetDatabase, cancellationToken);
         return new SQLiteRepositoryProvider(connection, logger, TestKeys.KeyProviderFor(Keys.CertificateBase64), _ => (int)Models.LicenseTokenValidationResult.CertificateNotFound);
     }
 
