@@ -1,4 +1,5 @@
 #nullable enable
+using DentalConfig;
 using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.ClientDataStore.Entities;
 using Welnodor.WebPortalClient.ClientDataStore.Repositories;
@@ -117,8 +118,16 @@ namespace Welnodor.WebPortalClient
                     _lastReadEventId = Math.Max(_lastReadEventId, e.LocalId);
 
                     // Dispatches to the matching Visit overload below. Handlers run on a thread
-                    // pool thread from the timer, not on the UI thread.
-                    e.Accept(this);
+                    // pool thread from the timer, not on the UI thread, where an exception would
+                    // end the process; the later events are still dispatched.
+                    try
+                    {
+                        e.Accept(this);
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorReporting.AddSessionEvent($"WebPortalClient.EventListener.ProcessLatestEvents Failed(EventId={e.LocalId}, Error={ex.GetType().Name})");
+                    }
                 }
             }
         }

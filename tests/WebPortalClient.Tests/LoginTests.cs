@@ -148,12 +148,13 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task Another_application_on_the_same_store_hears_of_the_login()
+    public async Task Another_application_on_the_same_store_hears_of_the_login_though_a_handler_of_an_earlier_event_throws()
     {
         using var server = StandInServer.Start(users: new[] { (Ada, "pw") });
         using var first = await StartAsync(server);
         using var second = OpenOtherApplication(first);
         var heard = new TaskCompletionSource<AccountLoggedInEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        second.AccountAdded += (_, _) => throw new InvalidOperationException("a failing handler of the host");
         second.AccountLoggedIn += (_, e) => heard.TrySetResult(e);
 
         var account = await TestClient.LogInAsync(first.Client, server.CreateLoginMessageJson(Ada));
