@@ -43,10 +43,10 @@ namespace Welnodor.WebPortalClient.ViewModel
 			BrowserConfig = overrideBrowserConfig ?? ClientConfig.BrowserConfig;
 			UserId = userId;
 			IdentityProvider = identityProvider;
-			// The url is built once, after UserId and IdentityProvider are assigned, because it
-			// reads them. Changing those properties later does not change LoginUrl.
-			LoginUrl = CreateLoginUrl();
 			Logger = _client.Logger;
+			// The url is built once, after UserId, IdentityProvider and Logger are assigned,
+			// because it reads them. Changing those properties later does not change LoginUrl.
+			LoginUrl = CreateLoginUrl();
 			IsNavigationEnabled = true;
 			IsWebView2Visible = true;
 			ReloadLoginPageCommand = new RelayCommand(ExecuteReloadLoginPage, CanExecuteReloadLoginPage);
