@@ -118,8 +118,9 @@ namespace Welnodor.WebPortalClient
                     _lastReadEventId = Math.Max(_lastReadEventId, e.LocalId);
 
                     // Dispatches to the matching Visit overload below. Handlers run on a thread
-                    // pool thread from the timer, not on the UI thread, where an exception would
-                    // end the process; the later events are still dispatched.
+                    // pool thread from the timer, not on the UI thread. An exception there would
+                    // end the process, so it is reported and the later events are still
+                    // dispatched.
                     try
                     {
                         e.Accept(this);
