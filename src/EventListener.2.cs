@@ -4,6 +4,7 @@ using System.Threading;
 using Welnodor.WebPortalClient.ClientDataStore;
 using Welnodor.WebPortalClient.ClientDataStore.Entities;
 using Welnodor.WebPortalClient.ClientDataStore.Repositories;
+using Welnodor.WebPortalClient.Extensions;
 using Welnodor.WebPortalClient.Models.Events;
 
 namespace Welnodor.WebPortalClient
@@ -27,6 +28,11 @@ namespace Welnodor.WebPortalClient
         private readonly FileSystemWatcher _fileWatcher;
         private readonly Timer _timer;
         private readonly ILogger _logger;
+        /// <summary>
+        /// Held by a running tick and by Dispose, so the store is not read once the client goes on
+        /// to close it.
+        /// </summary>
+        private readonly object _tickGate = new object();
         private bool? _disposedOrDisposing;
         
         public EventListener(long clientId, string dataStorePath, IRepositoryProvider repositoryProvider, ILogger logger)
@@ -70,8 +76,10 @@ namespace Welnodor.WebPortalClient
                 return;
             }
 
-            // Set before disposing the watcher so that late change notifications return at once.
-            _disposedOrDisposing = false;
+            // Set before disposing the watcher so that late change notifications and ticks return
+            // at once.
+            lock (_tickGate)
+                _disposedOrDisposing = false;
             
             // FileWatcher are fully disposed and not re-usable.
             _fileWatcher.Dispose();
@@ -89,15 +97,29 @@ namespace Welnodor.WebPortalClient
                 {
                     // Max keeps the position from going backwards if entries arrive out of order.
                     _lastReadEventId = Math.Max(_lastReadEventId, entry.LocalId);
-                    entry.Accept(this);
+                    // An exception on the timer thread would end the process, so it is logged and
+                    // the later events are still dispatched.
+                    try
+                    {
+                        entry.Accept(this);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error($"Failed to dispatch event {entry.LocalId}. ({ex.GetType().Name})");
+                    }
                 }
             }
         }
 
         private void OnTimerTick(object state)
         {
-            // Runs on a thread-pool thread, so the account events are raised off the UI thread.
-            ProcessLatestEvents();
+            // Runs on a thread-pool thread, so the account events are raised off the UI thread. A
+            // tick queued before Dispose may still fire after it: it reads nothing then.
+            lock (_tickGate)
+            {
+                if (!_disposedOrDisposing.HasValue)
+                    ProcessLatestEvents();
+            }
         }
 
         private void OnDatabaseFileChanged(object sender, FileSystemEventArgs e)
